@@ -25,7 +25,7 @@ namespace TwoStepSearchDSSO
                         // Every line whose space-stripped text contains the key is replaced, so a
                         // commented-out copy of the key is rewritten too; the trailing backslash
                         // keeps the output path a folder.
-                        writer.WriteLine("result_output_path = " + first_search_folder + "\\");
+                        writer.WriteLine("result_output_path = " + first_search_folder + Path.DirectorySeparatorChar);
                         continue;
                     }
                     if (write_str.Contains("FDR_estimate_strategy="))
@@ -68,7 +68,7 @@ namespace TwoStepSearchDSSO
                     }
                     if (write_str.Contains("result_output_path="))
                     {
-                        writer.WriteLine("result_output_path = " + second_search_folder + "\\");
+                        writer.WriteLine("result_output_path = " + second_search_folder + Path.DirectorySeparatorChar);
                         continue;
                     }
                     if (write_str.Contains("db_name="))
@@ -145,18 +145,18 @@ namespace TwoStepSearchDSSO
                 // A bare file name yields an empty directory, so every derived path begins with a
                 // backslash and resolves from the drive root.
                 string output_folder = Path.GetDirectoryName(param_path);
-                string temp_folder = output_folder + "\\" + "tmps";
-                string first_search_folder = temp_folder + "\\" + "first_search";
-                string second_search_folder = temp_folder + "\\" + "second_search";
-                string first_search_param = first_search_folder + "\\" + "first.plink";
-                string second_search_param = second_search_folder + "\\" + "second.plink";
+                string temp_folder = output_folder + Path.DirectorySeparatorChar + "tmps";
+                string first_search_folder = temp_folder + Path.DirectorySeparatorChar + "first_search";
+                string second_search_folder = temp_folder + Path.DirectorySeparatorChar + "second_search";
+                string first_search_param = first_search_folder + Path.DirectorySeparatorChar + "first.plink";
+                string second_search_param = second_search_folder + Path.DirectorySeparatorChar + "second.plink";
                 // The third parameter file sits beside the input file, not under tmps, and keeps
                 // its original result path.
-                string third_search_param = output_folder + "\\" + "third.plink";
+                string third_search_param = output_folder + Path.DirectorySeparatorChar + "third.plink";
                 // The second search reads its database list from a db.ini that only exists once
                 // the first search has run, so the first search must finish before the second
                 // starts.
-                string path_db_ini = first_search_folder + "\\" + "tmps" + "\\" + "db.ini";
+                string path_db_ini = first_search_folder + Path.DirectorySeparatorChar + "tmps" + Path.DirectorySeparatorChar + "db.ini";
                 WriteFirstParam(first_search_param, param_path, first_search_folder);
                 WriteSecondParam(second_search_param, param_path, second_search_folder, path_db_ini);
                 WriteThirdParam(third_search_param, param_path);

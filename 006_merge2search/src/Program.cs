@@ -170,19 +170,19 @@ namespace merge2search {
 				string spec_prefix = spec_info.Item1;
 				int spec_num = spec_info.Item2;
 				//第二步：读入database的映射index到dict里面
-				string dir_search1 = Path.GetDirectoryName(path_specparam1) + "\\tmps";
-				string dir_search2 = Path.GetDirectoryName(path_specparam2) + "\\tmps";
+				string dir_search1 = Path.GetDirectoryName(path_specparam1) + Path.DirectorySeparatorChar + "tmps";
+				string dir_search2 = Path.GetDirectoryName(path_specparam2) + Path.DirectorySeparatorChar + "tmps";
 
-				string path_db_index = dir_search1 + "\\db.index";
+				string path_db_index = dir_search1 + Path.DirectorySeparatorChar + "db.index";
 				Dictionary<int, int> db_index = new Dictionary<int, int>();
 				ReadDBIndex(path_db_index, ref db_index);
 
 				//第三步：对每个谱文件，分别读取两个search的pfd结果，随后在一定的原则下确定需要取舍的结果+修改结果里面的seqid->（确定哪个参数好，哪些结果重复啥的）
 				for (int spec_i = 0; spec_i < spec_num; spec_i++) {
 					//1. 先把文件读出来方便后面进行处理
-					string pfd_search1 = string.Format("{0}\\{1}.File{2:d}.pfd", dir_search1, spec_prefix, spec_i);
-					string pfd_search2 = string.Format("{0}\\{1}.File{2:d}.pfd", dir_search2, spec_prefix, spec_i);
-					string out_pfd = string.Format("{0}\\{1}.File{2:d}.pfd", out_dir, spec_prefix, spec_i);
+					string pfd_search1 = string.Format("{0}" + Path.DirectorySeparatorChar + "{1}.File{2:d}.pfd", dir_search1, spec_prefix, spec_i);
+					string pfd_search2 = string.Format("{0}" + Path.DirectorySeparatorChar + "{1}.File{2:d}.pfd", dir_search2, spec_prefix, spec_i);
+					string out_pfd = string.Format("{0}" + Path.DirectorySeparatorChar + "{1}.File{2:d}.pfd", out_dir, spec_prefix, spec_i);
 					//2.合并 + 替换index
 					Merge(pfd_search1, pfd_search2, out_pfd, ref db_index);
 				}

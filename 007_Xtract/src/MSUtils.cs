@@ -124,7 +124,7 @@ namespace Xtract
         /// <returns></returns>
         public static TandemMS DeIsotope(TandemMS spec)
         {
-            TandemMS specRet = spec.Clone();
+            TandemMS specRet = spec.NewOneSimilar();
             bool[] haveUsed = new bool[spec.PeakNum];
             List<ValueTuple<double, double>> mzIntensities = new List<ValueTuple<double, double>>();
             for (int i = 0; i < spec.PeakNum; i++)

@@ -12,6 +12,8 @@ namespace Xtract
         Dictionary<int, int> scanNoWithinACycle2WinID = new Dictionary<int, int>();
 
         public string vendorName = "";
+        int experiment = -1;
+        int curCycle = 1;
         public MZMLExtractor(Params pars, string mzxmlFilePath)
             : base(pars, mzxmlFilePath)
         {
@@ -86,8 +88,6 @@ namespace Xtract
         [HandleProcessCorruptedStateExceptions]
         public override void HandleElment(TandemMS spec)
         {
-            int experiment = -1;
-            int curCycle = 1;
             if (xmlReader.Name == "spectrum")
             {
                 spec.scanNo = Convert.ToInt32(xmlReader.GetAttribute("index")) + 1;

@@ -81,7 +81,7 @@ namespace Xtract {
             .Add("ms1", ConstantParams.CMDMS1PROMPT, v => { if (v != null) pars.exts.Add(ExtensionType.MS1); })
             .Add("ms2", ConstantParams.CMDMS2PROMPT, v => { if (v != null) pars.exts.Add(ExtensionType.MS2); })
             .Add("ms3", ConstantParams.CMDMS3PROMPT, v => { if (v != null) pars.exts.Add(ExtensionType.MS3); })
-            .Add("ms", ConstantParams.CMDMSPROMPT, v => { if (v != null) pars.exts.Add(ExtensionType.MS1); pars.exts.Add(ExtensionType.MS2); })
+            .Add("ms", ConstantParams.CMDMSPROMPT, v => { if (v != null) { pars.exts.Add(ExtensionType.MS1); pars.exts.Add(ExtensionType.MS2); } })
             .Add("msb", ConstantParams.CMDMSBPROMPT, v => { if (v != null) pars.msbFlag = true; })
             .Add("pfd", ConstantParams.CMDPFDPROMPT, v => { if (v != null) pars.exts.Add(ExtensionType.PFD); })
             .Add("mgf", ConstantParams.CMDMGFPROMPT, v => { if (v != null) pars.exts.Add(ExtensionType.MGF); })

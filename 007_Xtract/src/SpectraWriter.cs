@@ -223,7 +223,7 @@ namespace Xtract
 
         public void WriteSpectrum(MS spec, String fpath, StreamWriter stream)
         {
-            if(spec.spectrumType == SpectrumType.MS2)
+            if(spec.spectrumType == SpectrumType.MS2 && ((TandemMS)spec).lowerCharge >= 0)
             {
                 if(((TandemMS)spec).upperCharge <= 0)
                 {

@@ -191,7 +191,8 @@ namespace Xtract
                 throw new FileNotFoundException(@"XML file doesn't exist.", xmlFilePath);
             
             //各種初期化
-            rawinfo = new RawInfo();
+            rawinfo = pars.useOldRawinfoFlag && File.Exists(xmlFilePath + ".rawInfo") ? RawInfo.LoadFromFile(xmlFilePath + ".rawInfo") : new RawInfo();
+            rawinfo.isDIA = pars.diaFlag;
 
             if (pars.diaFlag)
                 writer4DIA = new SpectraWriterDIA(xmlFilePath, pars, rawinfo);
@@ -207,8 +208,10 @@ namespace Xtract
             TandemMS spectrum = new TandemMS();
             List<TandemMS> ms1List = new List<TandemMS>();
             //xmlリーダーの展開
-            while (rootXmlReader.Read())
+            bool atNextNode = false;
+            while (atNextNode || rootXmlReader.Read())
             {
+                atNextNode = false;
                 //アクセスされた現在のノードがエレメントなら
                 if (rootXmlReader.NodeType == XmlNodeType.Element)
                 {
@@ -217,6 +220,7 @@ namespace Xtract
                     {
                         String id = rootXmlReader.GetAttribute("id");
                         k2subTree[id] = rootXmlReader.ReadOuterXml();
+                        atNextNode = true;
                     }
                     //もし、当該エレメントがスキャンならば
                     else if (rootXmlReader.Name == elementScanTag)
@@ -253,6 +257,8 @@ namespace Xtract
                         {
                             if (pars.diaFlag)
                             {
+                                if (pars.deisotopeFlag && spectrum.spectrumType == SpectrumType.MS2)
+                                    spectrum = MSUtils.DeIsotope(spectrum);
                                 ms1List.Add(spectrum);                                
                             }
                             //ms1-ms2
