@@ -160,6 +160,7 @@ namespace Xtract {
         public static RawInfo LoadFromFile(string filePath) {
             StreamReader streamReader = new StreamReader(filePath);
             var lines = streamReader.ReadToEnd().Split('\n');
+            streamReader.Close();
             var rawInfo = LoadFromLines(lines);
             return rawInfo;
         }
