@@ -66,5 +66,18 @@ namespace Tests
                 Assert.Equal(Match(3, 60, 70), merged["S3"]);
             }
         }
+    
+        [Fact]
+        public void MergeSkipsMultiMatchScansAndKeepsTheFirstOnATie()
+        {
+            using (var dir = new TempFolder())
+            {
+                var merged = RunMerge(dir,
+                    new[] { "S1", "1", Match(7, 1, 2), "S2", "2", Match(9, 1, 2), Match(8, 1, 2), "S3", "1", Match(4, 1, 2) },
+                    new[] { "S1", "1", Match(7, 5, 6), "S4", "2", Match(9, 5, 6), Match(8, 5, 6) });
+                Assert.Equal(new[] { "S1", "S3" }, merged.Keys.OrderBy(k => k));
+                Assert.Equal(Match(7, 1, 2), merged["S1"]);
+            }
+        }
     }
 }
