@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using System.Text;
 using System.Text.RegularExpressions;
 
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Xml.Linq;
 
 using pLink.Identification;
@@ -1042,7 +1041,7 @@ namespace pLink.SDK
                 }
 
                 //about filter
-                else if (line.Contains("FDR"))
+                else if (ConfigHelper.GetParamKey(ref line).Equals("FDR"))
                 {
                     if (!line.Contains("fdr_separate_or_global") && !line.Contains("FDR_estimate_strategy")
                         && !line.Contains("FDR_factor"))

@@ -35,6 +35,7 @@ namespace pLink.SDK
 		/// </summary>
 		public static readonly string PATH_VERSION_          = "version";
 		public static readonly string PATH_COUNTRIES_        = "countries.ini";
+		public static readonly string PATH_LICENSE_          = "pLink.license";
 		public static readonly string PATH_WELCOME_          = "Welcome.exe";
 		public static readonly string PATH_DB_               = "db.ini";
 		public static readonly string PATH_XLINK_            = "xlink.ini";
@@ -104,6 +105,10 @@ namespace pLink.SDK
 		public static readonly string MSG_QUANT_FILE_ERROR_     = "Sorry, The pQuant_cfg.txt cannot be opened!";
 		public static         string TASK_NOT_EXIST_            = "The task does not exist!";
 		public static readonly string MSG_ADD_RAW_ERROR_        = "Sorry, All RAW files should be in the same directory!";
+		public static readonly string MSG_NO_LICENSE_          = "Sorry, your license is missing.";
+		public static readonly string MSG_INCOMPLETE_INFO_      = "All input must not be empty.";
+		public static readonly string MSG_WRONG_EMAIL_          = "The format of email address is wrong.";
+		public static readonly string MSG_COPY_HINT_            = "Please paste (Ctrl+V) the registration information into the body of your e-mail and send it to support@registration.example.";
 		public static readonly string MSG_DATE_EXPIRED_         = "Sorry, pLink 3 is expired on " + EXPIRED_TIME_.ToShortDateString() + ", please update!";
         public static readonly string MSG_GLOBAL_FDR_METHODS_   = "The subgroup FDR of inter-protein cross-links will be higher than the set threshold in global FDR estimation.";
 		public static readonly string MSG_OUTPUT_ERROR_         = "Sorry, there is no output content!";
