@@ -137,7 +137,7 @@ namespace XtractCSharp
             foreach (ExtensionType e in pars.exts)
             {
                 if (e == ExtensionType.NONE) continue;
-                if (e == ExtensionType.MS1 && spec.spectrumType != SpectrumType.MS) continue;
+                if (e == ExtensionType.MS1 && spec.spectrumType != SpectrumType.MS1) continue;
                 if (e == ExtensionType.MS2 && spec.spectrumType != SpectrumType.MS2) continue;
                 if (e == ExtensionType.PFD && spec.spectrumType != SpectrumType.MS2) continue;
                 if (e == ExtensionType.MGF && spec.spectrumType != SpectrumType.MS2) continue;
@@ -149,7 +149,7 @@ namespace XtractCSharp
                 {
                     a.Add(Path.Combine(outputPath, string.Format("{0}_HCDAST.mgf", pureFileName)));
                 }
-                else if (pars.activationType == ActivationType.ALL || spec.spectrumType == SpectrumType.MS)
+                else if (pars.activationType == ActivationType.ALL || spec.spectrumType == SpectrumType.MS1)
                 {
                     a.Add(Path.Combine(outputPath, string.Format("{0}.{1}", pureFileName, e.ToString().ToLower())));
                 }

@@ -213,11 +213,11 @@ namespace XtractCSharp
 
             // Offsets come from the stream length before and after the write, so each index row
             // records the exact byte range of its scan.
-            var w = (spec.spectrumType == SpectrumType.MS ? diaPeaksWriter4MS1 : diaPeaksWriters4MS2[spec.expID][spec.seriesID]);
+            var w = (spec.spectrumType == SpectrumType.MS1 ? diaPeaksWriter4MS1 : diaPeaksWriters4MS2[spec.expID][spec.seriesID]);
             var startPos = w.BaseStream.Length;
             WriteSpectrumDIAPeaksByWIN(spec, w);
             var endPos = w.BaseStream.Length;
-            if(spec.spectrumType == SpectrumType.MS)
+            if(spec.spectrumType == SpectrumType.MS1)
             {
                 CacheSpectrum4MSCSV(spec, startPos, endPos);
             }else
