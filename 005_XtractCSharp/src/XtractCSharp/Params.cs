@@ -306,9 +306,9 @@ namespace XtractCSharp
                         if (v != null)
                         {
                             pars.exts.Add(ExtensionType.MS1);
+                            pars.exts.Add(ExtensionType.MS2);
+                            pars.exts.Add(ExtensionType.MS3);
                         }
-                        pars.exts.Add(ExtensionType.MS2);
-                        pars.exts.Add(ExtensionType.MS3);
                     }
                 },
                 {
@@ -601,6 +601,7 @@ namespace XtractCSharp
                                             pars.exts.Add(ExtensionType.MZML);
                                             break;
                                         case "PFB":
+                                            pars.pfbFlag = true;
                                             pars.exts.Add(ExtensionType.PFB);
                                             pars.exts.Add(ExtensionType.PFC);
                                             break;

@@ -388,6 +388,7 @@ namespace XtractCSharp
             // Splitting on '\n' alone leaves '\r' on Windows line endings; LoadFromLines trims
             // each line, which removes it.
             string[] lines = sr.ReadToEnd().Split('\n');
+            sr.Close();
             return LoadFromLines(lines);
         }
 

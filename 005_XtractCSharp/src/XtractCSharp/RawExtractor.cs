@@ -760,6 +760,7 @@ namespace XtractCSharp
             // share one index.
             var scan_voltage_dict = new Dictionary<int, int>();
             int count_current = 0;
+            pars.FAIMSFlag = false;
             // Get faims voltages.
             for (int scan = rawFile.RunHeaderEx.FirstSpectrum; scan <= rawFile.RunHeaderEx.LastSpectrum; scan++)
             {
@@ -1018,8 +1019,24 @@ namespace XtractCSharp
                 if (pars.pfbFlag) { writerPFB.WriteSpectrumBINFooter(last); }
                 if (pars.pfFlag) { writerPF.WriteSpectrumBINFooter(ms1Count, ms2Count); }
             }
-            
+
+            if (pars.exts.Contains(ExtensionType.MZML) && writer != null)
+            {
+                WriteMzML(Path.Combine(writer.outputPath, writer.pureFileName + ".mzml"));
+            }
             Finish();
+        }
+
+        private void WriteMzML(string mzmlPath)
+        {
+            using (XmlWriter xmlWriter = XmlWriter.Create(mzmlPath, new XmlWriterSettings { Indent = true }))
+            {
+                xmlWriter.WriteStartElement("mzML");
+                WriteFileDescription(xmlWriter, rawFile);
+                WriteInstrumentConfiguration(xmlWriter, rawFile);
+                WriteSpectraData(xmlWriter, rawFile);
+                xmlWriter.WriteEndElement(); // mzML
+            }
         }
 
         private static void WriteFileDescription(XmlWriter xmlWriter, IRawDataPlus rawFile)

@@ -136,7 +136,7 @@ namespace XtractCSharp
             HashSet<string> a = new HashSet<string>();
             foreach (ExtensionType e in pars.exts)
             {
-                if (e == ExtensionType.NONE) continue;
+                if (e == ExtensionType.NONE || e == ExtensionType.MZML) continue;
                 if (e == ExtensionType.MS1 && spec.spectrumType != SpectrumType.MS1) continue;
                 if (e == ExtensionType.MS2 && spec.spectrumType != SpectrumType.MS2) continue;
                 if (e == ExtensionType.PFD && spec.spectrumType != SpectrumType.MS2) continue;
@@ -264,7 +264,7 @@ namespace XtractCSharp
         /// </summary>
         public void WriteSpectrum(MS spec, string fpath, StreamWriter stream)
         {
-            if (spec.spectrumType == SpectrumType.MS2 || spec.spectrumType == SpectrumType.MS3)
+            if ((spec.spectrumType == SpectrumType.MS2 || spec.spectrumType == SpectrumType.MS3) && ((TandemMS)spec).lowerCharge >= 0)
             {
                 // Charge unknown. In DIA mode the window series' default charge is used; otherwise
                 // the configured charge range is used.

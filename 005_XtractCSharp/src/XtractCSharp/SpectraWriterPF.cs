@@ -75,13 +75,13 @@ namespace XtractCSharp
             // -- find right position {
             int last_dot_index = rawFilePath.LastIndexOf(".");
             string s0 = last_dot_index > -1 ? rawFilePath.Substring(0, last_dot_index) : rawFilePath;
-            int last_slash_index = s0.LastIndexOf("\\");
+            int last_slash_index = s0.LastIndexOf(Path.DirectorySeparatorChar);
             string orig_file_pure_name = last_slash_index > -1 ? s0.Substring(last_slash_index + 1) : s0;
             // } -- find right position
 
 
 
-            if (outputPath.Length > 0 && outputPath[outputPath.Length - 1] != '\\') outputPath = outputPath + "\\";
+            if (outputPath.Length > 0 && outputPath[outputPath.Length - 1] != Path.DirectorySeparatorChar) outputPath = outputPath + Path.DirectorySeparatorChar;
 
             // ms1{writer}
             pf1Writer = new BinaryWriter(File.Open(outputPath + orig_file_pure_name + ".pf1", FileMode.Create));

@@ -58,13 +58,13 @@ namespace XtractCSharp
             // keeps its directories in raw_simple_name.
             int ldIndex = rawFilePath.LastIndexOf(".");
             string raw_base_path = ldIndex > -1 ? rawFilePath.Substring(0, ldIndex) : rawFilePath;
-            int lsIndex = raw_base_path.LastIndexOf("\\");
+            int lsIndex = raw_base_path.LastIndexOf(Path.DirectorySeparatorChar);
             var raw_simple_name = lsIndex > -1 ? raw_base_path.Substring(lsIndex + 1) : raw_base_path;
             // A backslash is added because the file names below are built by plain string
             // concatenation.
-            if (outputPath.Length > 0 && outputPath[outputPath.Length - 1] != '\\')
+            if (outputPath.Length > 0 && outputPath[outputPath.Length - 1] != Path.DirectorySeparatorChar)
             {
-                outputPath += "\\";
+                outputPath += Path.DirectorySeparatorChar;
             }
             peaksWriter = new BinaryWriter(File.Open(outputPath + raw_simple_name + ".pfb", FileMode.Create));
             mscsvWriter = new StreamWriter(outputPath + raw_simple_name + ".pfc");
@@ -135,7 +135,7 @@ namespace XtractCSharp
                 {
                     spec.msType = 3;
                 }
-                if ((spec as TandemMS).upperCharge <= 0)
+                if ((spec as TandemMS).upperCharge <= 0 && (spec as TandemMS).lowerCharge >= 0)
                 {
                     if (this.pars.diaFlag)
                     {
@@ -147,7 +147,7 @@ namespace XtractCSharp
                         (spec as TandemMS).upperCharge = pars.upperCharge;
                     }
                 }
-                if (!spec.polarity)
+                if (!spec.polarity && (spec as TandemMS).lowerCharge >= 0)
                 {
                     int tmp = (spec as TandemMS).lowerCharge;
                     (spec as TandemMS).lowerCharge = -(spec as TandemMS).upperCharge;
