@@ -260,7 +260,7 @@ namespace XtractCSharp
 
         /// <summary>
         /// Charge fixes mutate the spectrum. Write calls this once per output path, so the same
-        /// spectrum passes through it several times.
+        /// spectrum passes through it several times; a range already negated is left as it is.
         /// </summary>
         public void WriteSpectrum(MS spec, string fpath, StreamWriter stream)
         {
@@ -282,8 +282,8 @@ namespace XtractCSharp
                 }
 
                 // Negative mode mirrors the range so it stays ascending. Example: 2..3 becomes
-                // -3..-2. On the second path the range is already non-positive, so the upperCharge
-                // <= 0 test above resets it and it is negated again.
+                // -3..-2. On the second path the range is already negative and the block is
+                // skipped.
                 if (!spec.polarity)
                 {
                     int temp = ((TandemMS)spec).lowerCharge;

@@ -54,13 +54,13 @@ namespace XtractCSharp
             this.pars = _pars;
             this.rawInfo = _rawinfo;
             RawFilePath = rawFilePath;
-            // Only backslashes are searched for the file name here. A path using only slashes
-            // keeps its directories in raw_simple_name.
+            // Only the platform's separator is searched for the file name here. A path using the
+            // other separator keeps its directories in raw_simple_name.
             int ldIndex = rawFilePath.LastIndexOf(".");
             string raw_base_path = ldIndex > -1 ? rawFilePath.Substring(0, ldIndex) : rawFilePath;
             int lsIndex = raw_base_path.LastIndexOf(Path.DirectorySeparatorChar);
             var raw_simple_name = lsIndex > -1 ? raw_base_path.Substring(lsIndex + 1) : raw_base_path;
-            // A backslash is added because the file names below are built by plain string
+            // A separator is added because the file names below are built by plain string
             // concatenation.
             if (outputPath.Length > 0 && outputPath[outputPath.Length - 1] != Path.DirectorySeparatorChar)
             {
