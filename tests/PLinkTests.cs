@@ -149,6 +149,20 @@ namespace Tests
         }
 
         [Fact]
+        public void SummaryOf15NShowsMissingLabelsAsErrors()
+        {
+            using (WithDataFiles())
+            {
+                var quant = new QuantParam();
+                quant.Quant_type_ = (int)Constants.QuantOptions.Labeling_15N;
+                quant.Light_labels_ = new ObservableCollection<string> { "15N_Labeling" };
+                var rows = quant.GetAttributes();
+                Assert.Equal("15N_Labeling", rows.Single(r => r.property_ == "Light Label").value_);
+                Assert.Equal(Constants.VALUE_ERROR_, rows.Single(r => r.property_ == "Heavy Label").value_);
+            }
+        }
+
+        [Fact]
         public void RecentListKeepsOnePathOnceAndWritesTenExisting()
         {
             using (WithDataFiles())

@@ -7,6 +7,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -93,11 +94,18 @@ namespace pLink
         private void BindParams()
         {
             data_panel.DataContext = file_list_;
+            // A new flow object brings its own flow type and linkers: the binding's change of the
+            // flow box is not the user's, so it must not reset them.
+            flow_type.SelectionChanged -= Flow_Type_Changed;
             flow_panel.DataContext = flow_param_;
+            flow_type.SelectionChanged += Flow_Type_Changed;
             search_panel.DataContext = search_param_;
             filter_panel.DataContext = filter_param_;
             quant_panel.DataContext = quant_param_;
             light_label.ItemsSource = medium_label.ItemsSource = heavy_label.ItemsSource = quant_param_.hash_labels_.Keys;
+            light_label.SelectedItem = quant_param_.Light_labels_.FirstOrDefault();
+            medium_label.SelectedItem = quant_param_.Medium_labels_.FirstOrDefault();
+            heavy_label.SelectedItem = quant_param_.Heavy_labels_.FirstOrDefault();
             all_linkers.ItemsSource = GetFlowLinkers();
             task_path_txt.Text = flow_param_.GetpLinkParamFilePath();
         }
@@ -156,8 +164,23 @@ namespace pLink
             BindParams();
         }
 
+        /// <summary>
+        /// With no task created or opened, the task folder may not exist yet: Save asks for a new
+        /// task. 15N and Leiker write the light and heavy labels, so both must be chosen.
+        /// </summary>
         private void Save_Task_Click(object sender, RoutedEventArgs e)
         {
+            if (!File.Exists(flow_param_.GetpLinkParamFilePath()))
+            {
+                New_Task_Click(sender, e);
+                return;
+            }
+            if (quant_param_.Quant_type_ != (int)Constants.QuantOptions.Labeling_None
+                && (quant_param_.Light_labels_.Count == 0 || quant_param_.Heavy_labels_.Count == 0))
+            {
+                System.Windows.Forms.MessageBox.Show("Please choose the light and the heavy label!", Constants.PLINK_NAME_, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                return;
+            }
             SaveTask();
         }
 
@@ -171,6 +194,16 @@ namespace pLink
 
         private void Add_Files_Click(object sender, RoutedEventArgs e)
         {
+            // A timsTOF run is a folder, which a file dialog cannot choose.
+            if (file_list_.Format_ == (int)Constants.FormatOptions.D_TIMS_TOF)
+            {
+                System.Windows.Forms.FolderBrowserDialog folder_dialog = new System.Windows.Forms.FolderBrowserDialog();
+                if (folder_dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    file_list_.Data_file_list_.Add(new OneFile(folder_dialog.SelectedPath));
+                }
+                return;
+            }
             OpenFileDialog open_file = new OpenFileDialog();
             open_file.Filter = file_list_.GetFileFilter();
             open_file.Multiselect = true;
@@ -195,6 +228,7 @@ namespace pLink
         {
             if (flow_param_ != null && all_linkers != null)
             {
+                flow_param_.ResetLinkers();
                 all_linkers.ItemsSource = GetFlowLinkers();
             }
         }
@@ -208,8 +242,18 @@ namespace pLink
             }
         }
 
+        /// <summary>
+        /// The SS, SUMO and cleavable flows take one linker.
+        /// </summary>
         private void Add_Linker_Click(object sender, RoutedEventArgs e)
         {
+            if (flow_param_.Flow_type_ != (int)Constants.FlowOptions.CONVENTIONAL && flow_param_.Selected_linkers_.Count > 0)
+            {
+                string message = flow_param_.Flow_type_ == (int)Constants.FlowOptions.SS ? Constants.MSG_SS_ERROR_
+                    : flow_param_.Flow_type_ == (int)Constants.FlowOptions.SUMO ? Constants.MSG_SUMO_ERROR_ : Constants.MSG_CLEAVABLE_ERROR_;
+                System.Windows.Forms.MessageBox.Show(message, Constants.PLINK_NAME_, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                return;
+            }
             MoveChoice(all_linkers, GetFlowLinkers(), flow_param_.Selected_linkers_);
         }
 

@@ -44,7 +44,7 @@ namespace pLink
 
             // An empty location is left unchanged here, so the empty-location check below still
             // catches it.
-            if (!string.IsNullOrEmpty(location) && !location[location.Length - 1].Equals(Constants.SLASH_))
+            if (!string.IsNullOrEmpty(location) && !location[location.Length - 1].Equals(Constants.SLASH_[0]))
             {
                 location += Constants.SLASH_;
             }

@@ -209,9 +209,9 @@ namespace pLink.Quantitation
         }
 
         /// <summary>
-        /// Builds display rows for the current type. The Labeling_Leiker branch checks each slot
-        /// and puts VALUE_ERROR_ in place of an empty one, while the other two branches read index
-        /// 0 directly and need their slots filled.
+        /// Builds display rows for the current type. The Labeling_15N and Labeling_Leiker branches
+        /// check each slot and put VALUE_ERROR_ in place of an empty one, while Labeling_None reads
+        /// index 0 directly and needs its slot filled.
         /// </summary>
         public ObservableCollection<Attribute> GetAttributes()
         {
@@ -230,8 +230,8 @@ namespace pLink.Quantitation
                     {
                         attributes.Add(new Attribute("Quantitation", "Labeling_15N"));
                         attributes.Add(new Attribute("Multiplicity", multiplicity_index_ + 1));
-                        attributes.Add(new Attribute("Light Label", light_labels_[0]));
-                        attributes.Add(new Attribute("Heavy Label", heavy_labels_[0]));
+                        attributes.Add(new Attribute("Light Label", light_labels_.Count > 0 ? light_labels_[0] : Constants.VALUE_ERROR_));
+                        attributes.Add(new Attribute("Heavy Label", heavy_labels_.Count > 0 ? heavy_labels_[0] : Constants.VALUE_ERROR_));
                         break;
                     }
                 case (int)Constants.QuantOptions.Labeling_Leiker:
