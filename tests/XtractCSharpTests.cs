@@ -151,6 +151,12 @@ end scan
                 foreach (string name in new[] { "a.pf1", "a.pf1idxL", "a_HCDAST.pf2", "a_HCDAST.pf2idxL" })
                     Assert.True(new FileInfo(Path.Combine("out", name)).Length > 0, name);
                 Assert.Equal(3, Lines(Path.Combine("out", "a_HCDAST.mgf"), "TITLE").Length);
+
+                // the PFB and PFC entries of -pfb let no MS3 scan into the combined mgf
+                File.WriteAllText("b.raw", Dda + "scan 4\nrt = 0.8\nfilter = FTMS + c NSI d Full ms3 500.25@hcd30.00 300.10@hcd35.00\norder = Ms3\ncentroid = 1\n"
+                    + "reaction = 500.25 1.6\nreaction = 300.1 2.0\npeaks = 120.1:5\nend scan\n");
+                Assert.Equal(0, Run("-pf", "-pfb", "-mgf", "-o=out", "b.raw"));
+                Assert.DoesNotContain(Lines(Path.Combine("out", "b_HCDAST.mgf"), "TITLE"), t => t.StartsWith("TITLE=b.4."));
             }
         }
 
@@ -240,6 +246,11 @@ end scan
                 Assert.StartsWith("ScanNo\tFAIMS_Voltage", pfc[0]);
                 Assert.Equal(new[] { "1\t-45", "2\t-45", "3\t-60" }, pfc.Skip(1).Select(l => string.Join("\t", l.Split('\t').Take(2))));
                 Assert.Equal(4, File.ReadAllLines("p2.pfc").Length);
+
+                Assert.Equal(0, Run("-msb", "f1.raw"));
+                string[][] rows = File.ReadAllLines("f1.raw.mscsv").Select(l => l.Split('\t')).ToArray();
+                Assert.All(rows, r => Assert.Equal(rows[0].Length, r.Length));
+                Assert.Equal(new[] { "-45", "-45", "-60" }, rows.Skip(1).Select(r => r[1]));
             }
         }
 

@@ -136,7 +136,7 @@ namespace XtractCSharp
             HashSet<string> a = new HashSet<string>();
             foreach (ExtensionType e in pars.exts)
             {
-                if (e == ExtensionType.NONE || e == ExtensionType.MZML) continue;
+                if (e == ExtensionType.NONE || e == ExtensionType.MZML || e == ExtensionType.PFB || e == ExtensionType.PFC) continue;
                 if (e == ExtensionType.MS1 && spec.spectrumType != SpectrumType.MS1) continue;
                 if (e == ExtensionType.MS2 && spec.spectrumType != SpectrumType.MS2) continue;
                 if (e == ExtensionType.PFD && spec.spectrumType != SpectrumType.MS2) continue;

@@ -108,8 +108,7 @@ namespace XtractCSharp
         {
             if (pars.FAIMSFlag)
             {
-                // The FAIMS header adds a voltage column, but the row writers in this class never
-                // write one. Columns line up only without FAIMS.
+                // The FAIMS header adds a voltage column, which the row writers fill after ScanNo.
                 stream.WriteLine("ScanNo	FAIMS_Voltage	PrecursorScan	RetTime	SpectrumType	InstrumentType	IonInjectionTime	activationType	activationCenter	NCE	monoIsotopicMz	upperCharge	lowerCharge	activationWindow	NumberofPeaks	StartPos	EndPos");
             }
             else
@@ -163,6 +162,11 @@ namespace XtractCSharp
             StringBuilder sb = new StringBuilder();
             sb.Append(spec.scanNo);
             sb.Append("	");
+            if (pars.FAIMSFlag)
+            {
+                sb.Append(spec.FAIMSVoltage);
+                sb.Append("	");
+            }
             sb.Append(spec.precursorScan);
             sb.Append("	");
             sb.Append(spec.retentionTime);
@@ -217,6 +221,11 @@ namespace XtractCSharp
             StringBuilder sb = new StringBuilder();
             sb.Append(spec.scanNo);
             sb.Append("	");
+            if (pars.FAIMSFlag)
+            {
+                sb.Append(spec.FAIMSVoltage);
+                sb.Append("	");
+            }
             sb.Append(-1);
             sb.Append("	");
             sb.Append(spec.retentionTime);
