@@ -40,6 +40,12 @@ namespace Tests
                 Assert.Equal("RTINSECONDS=90.000000", mgf[3]);
                 Assert.Equal(new[] { "100.50000 10.0", "200.25000 20.0", "300.12500 30.0" }, mgf.Skip(5).Take(3));
                 Assert.True(File.Exists("run.xtract"));
+
+                var run = Run();
+                run.Add(new Spectrum { Level = 3, RtMinutes = 2.5, Mz = Mz, Intensity = Intensity, Precursor = 300.1, Charge = 2, Filter = "FTMS + c NSI d Full ms3 500.25@hcd30.00 300.10@hcd35.00" });
+                Mzml.Write("ms3.mzML", run);
+                Assert.Equal(0, Xtract("-ms3", "ms3.mzML"));
+                Assert.Contains("S\t000004\t000004\t300.1", File.ReadAllLines("ms3.HCD.FTMS.ms3"));
             }
         }
     
@@ -141,6 +147,11 @@ namespace Tests
                         Assert.Equal(expected, scan);
                     }
                 }
+
+                string[] mscsv = File.ReadAllLines("dia.mzML.mscsv");
+                Assert.Equal(0, Xtract("-dia", "-useOldRawinfo", "dia.mzML"));
+                Assert.Equal(mscsv, File.ReadAllLines("dia.mzML.mscsv"));
+                Assert.Equal(rawInfo, File.ReadAllText("dia.mzML.rawInfo"));
             }
         }
 

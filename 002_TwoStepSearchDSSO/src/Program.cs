@@ -23,7 +23,7 @@ namespace TwoStepSearchDSSO
                     if (write_str.Contains("result_output_path="))
                     {
                         // Every line whose space-stripped text contains the key is replaced, so a
-                        // commented-out copy of the key is rewritten too; the trailing backslash
+                        // commented-out copy of the key is rewritten too; the trailing separator
                         // keeps the output path a folder.
                         writer.WriteLine("result_output_path = " + first_search_folder + Path.DirectorySeparatorChar);
                         continue;
@@ -143,7 +143,7 @@ namespace TwoStepSearchDSSO
             {
                 string param_path = args[0];
                 // A bare file name yields an empty directory, so every derived path begins with a
-                // backslash and resolves from the drive root.
+                // separator and resolves from the (drive) root.
                 string output_folder = Path.GetDirectoryName(param_path);
                 string temp_folder = output_folder + Path.DirectorySeparatorChar + "tmps";
                 string first_search_folder = temp_folder + Path.DirectorySeparatorChar + "first_search";

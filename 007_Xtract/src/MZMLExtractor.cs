@@ -173,7 +173,7 @@ namespace Xtract
                     {
                         spec.instrumentType = InstrumentType.FTMS;
                     }
-                    if (spec.spectrumType == SpectrumType.MS2)
+                    if (spec.spectrumType == SpectrumType.MS2 || spec.spectrumType == SpectrumType.MS3)
                     {
                         string extraInfoUpper = spec.extraInfo.ToUpper();
                         if (extraInfoUpper.IndexOf("ETD") != -1 && extraInfoUpper.IndexOf("CID") != -1)
@@ -330,6 +330,12 @@ namespace Xtract
                 }
                 if (pars.diaFlag && spec.spectrumType == SpectrumType.MS2)   //deal with window refresh,scanNo refresh,cycle refresh //dda and dia can't be together.
                 {
+                    if (rawinfoLoaded && rawinfo.FindExpId(spec) != -1)   //the loaded rawInfo already holds the experiment and its windows
+                    {
+                        writer4DIA.currentRawExpInfo = rawinfo.expInfos[spec.expID];
+                        spec.windowID = rawinfo.FindWindowId(spec, spec.expID);
+                        return;
+                    }
                     if (rawinfo.ExpNum <= spec.expID) //period refresh
                     {
                         RawExpInfo tmpRawExpInfo = new RawExpInfo();

@@ -19,6 +19,10 @@ namespace Xtract
         /// Current run's basic information recording struct.
         /// </summary>
         protected RawInfo rawinfo;
+        /// <summary>
+        /// Set when rawinfo was loaded from the .rawInfo of an earlier run (-useOldRawinfo).
+        /// </summary>
+        protected bool rawinfoLoaded;
 
         /// <summary>
         /// Total scan number.
@@ -191,7 +195,8 @@ namespace Xtract
                 throw new FileNotFoundException(@"XML file doesn't exist.", xmlFilePath);
             
             //各種初期化
-            rawinfo = pars.useOldRawinfoFlag && File.Exists(xmlFilePath + ".rawInfo") ? RawInfo.LoadFromFile(xmlFilePath + ".rawInfo") : new RawInfo();
+            rawinfoLoaded = pars.useOldRawinfoFlag && File.Exists(xmlFilePath + ".rawInfo");
+            rawinfo = rawinfoLoaded ? RawInfo.LoadFromFile(xmlFilePath + ".rawInfo") : new RawInfo();
             rawinfo.isDIA = pars.diaFlag;
 
             if (pars.diaFlag)
