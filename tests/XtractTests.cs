@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -188,6 +189,22 @@ namespace Tests
                 Assert.False(File.Exists(Path.Combine("out", "run.mgf")));
                 File.WriteAllText("y.ini", "input_file_path = run.mzML\nnosuchkey = 1\n");
                 Assert.Equal(-1, Xtract("y.ini"));
+            }
+        }
+
+        [Fact]
+        public void HelpPrintsTheOptionsOfBothExtractors()
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (string program in new[] { "Xtract.exe", "XtractCSharp.exe" })
+            {
+                var start = new ProcessStartInfo(Path.Combine(bin, program), "--help") { UseShellExecute = false, RedirectStandardOutput = true };
+                using (Process process = Process.Start(start))
+                {
+                    Assert.Contains("Export MGF file(s).", process.StandardOutput.ReadToEnd());
+                    process.WaitForExit();
+                    Assert.Equal(0, process.ExitCode);
+                }
             }
         }
 

@@ -39,6 +39,7 @@ namespace Xtract
 
         public static void MyShowHelp(OptionSet options)
         {
+            options.WriteOptionDescriptions(Console.Out);
             System.Environment.Exit(0);
         }
 

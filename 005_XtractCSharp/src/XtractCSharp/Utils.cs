@@ -33,7 +33,8 @@ namespace XtractCSharp
         }
         public static void MyShowHelp(OptionSet options)
         {
-            // Ends the process with exit code 0 without printing the options.
+            // Prints the options with their descriptions and ends the process with exit code 0.
+            options.WriteOptionDescriptions(Console.Out);
             Environment.Exit(0);
         }
 
