@@ -76,7 +76,11 @@ namespace Tests
             {
                 var saved = SavedTask(dir.Path);
                 var read = new Task();
+                var changed = new System.Collections.Generic.List<string>();
+                read.Search.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
                 read.Read(saved.Flow.GetpLinkParamFilePath());
+                Assert.Contains("Db_index_", changed);
+                Assert.Contains("Enzyme_index_", changed);
                 Assert.Equal(4, read.Flow.Flow_type_);
                 Assert.Equal(new[] { "DSSO" }, read.Flow.Selected_linkers_);
                 Assert.DoesNotContain("DSSO", read.Flow.All_cleavable_linkers_);
@@ -145,6 +149,12 @@ namespace Tests
                 string report = task.Flow.GetReportFolderPath() + task.Files.spec_title_;
                 Assert.Contains("PATH_IDENTIFICATION_FILE=" + report + ".filtered_regular_spectra.csv|", lines.Single(l => l.StartsWith("PATH_IDENTIFICATION_FILE")));
                 Assert.Contains("[Identification]", lines);
+
+                task.Quant.Quant_type_ = (int)Constants.QuantOptions.Labeling_Leiker;
+                task.Quant.Light_labels_ = new ObservableCollection<string> { "Leiker_Light" };
+                task.Quant.Heavy_labels_ = new ObservableCollection<string> { "Leiker_Heavy" };
+                ConfigHelper.WritepQuantParams(task.Flow.GetpQuantParamFilePath(), ref task.Files, ref task.Flow, ref task.Filter, ref task.Quant);
+                Assert.Contains("LL_INFO_LABEL=2|Leiker_Light|Leiker_Heavy|;", File.ReadAllLines(task.Flow.GetpQuantParamFilePath()));
             }
         }
 

@@ -93,8 +93,16 @@ namespace pLink
             }
 
             // The folder is created before the subscriber is told, so the path it receives already
-            // exists.
-            Directory.CreateDirectory(fullPath);
+            // exists. A name or location the system refuses is shown and the dialog stays open.
+            try
+            {
+                Directory.CreateDirectory(fullPath);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show(ex.Message, "pLink", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                return;
+            }
 
             // The dialog closes only when someone subscribes; otherwise the folder is made but the
             // window stays open.

@@ -163,14 +163,14 @@ namespace pLink.Identification
         /// </summary>
         public void SetDdIndex(ref string db_name)
         {
-            db_index_ = all_dbs_.IndexOf(db_name);
             Db_index_ = All_dbs_.IndexOf(db_name);
+            db_index_ = all_dbs_.IndexOf(db_name);
         }
 
         public void SetEnzymeIndex(ref string enzyme_name)
         {
-            enzyme_index_ = all_enzymes_.IndexOf(enzyme_name);
             Enzyme_index_ = All_enzymes_.IndexOf(enzyme_name);
+            enzyme_index_ = all_enzymes_.IndexOf(enzyme_name);
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace pLink.MSData
                 if (value != this.mz_decimal_)
                 {
                     this.mz_decimal_ = value;
-                    NotifyPropertyChanged("Mz_decimal_index");
+                    NotifyPropertyChanged("Mz_decimal_");
                 }
             }
         }
@@ -64,7 +64,7 @@ namespace pLink.MSData
                 if (value != this.intensity_decimal_)
                 {
                     this.intensity_decimal_ = value;
-                    NotifyPropertyChanged("Intensity_decimal_index");
+                    NotifyPropertyChanged("Intensity_decimal_");
                 }
             }
         }
@@ -115,7 +115,7 @@ namespace pLink.MSData
                 if (value != this.mix_spectra_)
                 {
                     this.mix_spectra_ = value;
-                    NotifyPropertyChanged("Mix_spectra");
+                    NotifyPropertyChanged("Mix_spectra_");
                 }
             }
         }
@@ -166,7 +166,7 @@ namespace pLink.MSData
                 if (value != this.format_)
                 {
                     this.format_ = value;
-                    NotifyPropertyChanged("File_format_index");
+                    NotifyPropertyChanged("Format_");
                 }
             }
         }
@@ -224,7 +224,7 @@ namespace pLink.MSData
                 if (value != this.data_file_list_)
                 {
                     this.data_file_list_ = value;
-                    NotifyPropertyChanged("Data_file_list");
+                    NotifyPropertyChanged("Data_file_list_");
                 }
             }
         }

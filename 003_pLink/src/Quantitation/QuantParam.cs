@@ -308,7 +308,7 @@ namespace pLink.Quantitation
                         if (multiplicity_index_ + 1 == 3)
                             return "3|" + hash_labels_[light_labels_[0]] + "|" + hash_labels_[medium_labels_[0]] + "|" + hash_labels_[heavy_labels_[0]] + "|";
                         else
-                            return "2|" + hash_labels_[light_labels_[0]] + "|" + hash_labels_[heavy_labels_[0]];
+                            return "2|" + hash_labels_[light_labels_[0]] + "|" + hash_labels_[heavy_labels_[0]] + "|";
                     }
                 default: return "1|none|";
             }

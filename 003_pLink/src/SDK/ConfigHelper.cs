@@ -607,9 +607,10 @@ namespace pLink.SDK
         /// </summary>
         public static void WriteN14N15pQuantParams(string param_file_path, ref FileList file_list, ref FlowParam flow_param, ref FilterParam filter_param, ref QuantParam quant_param)
         {
+            FileStream file_stream = null;
             try
             {
-                FileStream file_stream = new FileStream(param_file_path, FileMode.Create);
+                file_stream = new FileStream(param_file_path, FileMode.Create);
                 StreamWriter file_writer = new StreamWriter(file_stream);
 
                 // The configuration paths are rooted at the process's current directory. A changed
@@ -678,6 +679,7 @@ namespace pLink.SDK
             }
             catch (IOException e)
             {
+                file_stream?.Close();
                 Console.Write(e.Message);
                 _ = MessageBox.Show(Constants.MSG_QUANT_FILE_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -689,6 +691,7 @@ namespace pLink.SDK
         /// </summary>
         public static void WritepQuantParams(string param_file_path, ref FileList file_list, ref FlowParam flow_param, ref FilterParam filter_param, ref QuantParam quant_param)
         {
+            FileStream file_stream = null;
             try
             {
                 if (quant_param.Search_n14n15_ == true)
@@ -697,7 +700,7 @@ namespace pLink.SDK
                     return;
                 }
 
-                FileStream file_stream = new FileStream(param_file_path, FileMode.Create);
+                file_stream = new FileStream(param_file_path, FileMode.Create);
                 StreamWriter file_writer = new StreamWriter(file_stream);
 
                 string local_root_path = Environment.CurrentDirectory + Constants.SLASH_;
@@ -789,6 +792,7 @@ namespace pLink.SDK
             }
             catch (IOException e)
             {
+                file_stream?.Close();
                 Console.Write(e.Message);
                 _ = MessageBox.Show(Constants.MSG_QUANT_FILE_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }

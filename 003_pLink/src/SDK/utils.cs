@@ -253,7 +253,7 @@ namespace pLink.SDK
             }
             if (delta < 45 * 60)
             {
-                return ts.Minutes + " minutes";
+                return ts.Minutes + " minutes ago";
             }
             if (delta < 90 * 60)
             {
