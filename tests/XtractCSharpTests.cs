@@ -80,6 +80,10 @@ end scan
                 Assert.Equal(new[] { "CHARGE=2+" }, Lines("a.HCD.FTMS.mgf", "CHARGE"));
                 Assert.Equal(new[] { "CHARGE=2+", "CHARGE=3+" }, Lines("a.CID.ITMS.mgf", "CHARGE"));
                 Assert.Equal(new[] { "PEPMASS=500.2401" }, Lines("a.HCD.FTMS.mgf", "PEPMASS"));
+
+                File.WriteAllText("z.raw", Dda.Replace("reaction = 500.25 1.6", "reaction = 0 1.6"));
+                Assert.Equal(0, Run("-a", "-h", "-ms2", "z.raw"));
+                Assert.StartsWith("S\t000002\t000002\t500.2401", Lines("z.ms2", "S")[0]);
             }
         }
 
@@ -157,6 +161,10 @@ end scan
                     + "reaction = 500.25 1.6\nreaction = 300.1 2.0\npeaks = 120.1:5\nend scan\n");
                 Assert.Equal(0, Run("-pf", "-pfb", "-mgf", "-o=out", "b.raw"));
                 Assert.DoesNotContain(Lines(Path.Combine("out", "b_HCDAST.mgf"), "TITLE"), t => t.StartsWith("TITLE=b.4."));
+                // the MS3 record, last in the pf2 file, has its precursor block after its one peak
+                byte[] index = File.ReadAllBytes(Path.Combine("out", "b_HCDAST.pf2idxL"));
+                long ms3At = BitConverter.ToInt64(index, index.Length - 8);
+                Assert.Equal(4 + 4 + 16 + 4 + 8 + 4, new FileInfo(Path.Combine("out", "b_HCDAST.pf2")).Length - ms3At);
             }
         }
 
@@ -166,9 +174,10 @@ end scan
                 "Method duration 2 min", "Runtime 0 to 2 min", "Isolation window " + isolationWindow + " m/z", "NCE / stepped NCE 27",
                 "Default charge state 2", "INCLUSION LIST", "2 entries", "Mass [m/z]  Start [min]  End [min]", "410.0        positive",
                 "430.0        positive", "End of list", "end method" };
-            // a doubly charged isotope cluster at 500 in every MS2
+            // a doubly charged isotope cluster at 500 in every MS2, and a peak that starts a triply
+            // charged chain too short to count
             double c = 1.0033554 / 2;
-            string ms2 = string.Format("peaks = 150:50 500:300 {0}:200 {1}:100", 500 + c, 500 + 2 * c);
+            string ms2 = string.Format("peaks = 150:50 500:300 {2}:100 {0}:200 {1}:100", 500 + c, 500 + 2 * c, 500 + 2 * c / 3);
             int scan = 0;
             for (int cycle = 0; cycle < 3; cycle++)
             {
@@ -211,9 +220,20 @@ end scan
                 var rows = MsInfos("dia.infos");
                 // scan, cycle, window and peak count; MS1 rows have window -1
                 Assert.Equal(new long[] { 1, 1, -1, 2 }, rows[0]);
-                Assert.Equal(new long[] { 6, 2, 1, 5 }, rows[5]);
+                Assert.Equal(new long[] { 6, 2, 1, 1 }, rows[5]);
                 Assert.Equal(9, rows.Count);
                 Assert.Equal(rows.Last()[3] * 12 + 8 + rows.Take(8).Sum(r => r[3] * 12 + 8), new FileInfo("dia.diapeaks").Length);
+                // a rerun replaces the rows of its raw file
+                Assert.Equal(0, Run("-dia", "-deisotoped", "dia.raw"));
+                Assert.Equal(9, MsInfos("dia.infos").Count);
+
+                File.WriteAllText("two.raw", QeDia(20).Replace("Isolation window 20 m/z", "Isolation window 20 m/z\nIsolation window 8 m/z"));
+                Assert.Equal(-1, Run("-dia", "two.raw"));
+
+                // a window with its own times beside one without
+                File.WriteAllText("timed.raw", QeDia(20).Replace("430.0        positive", "430.0      0               2"));
+                Assert.Equal(0, Run("-dia", "timed.raw"));
+                Assert.Contains("winIDs=0,1", File.ReadAllText("timed.rawInfo"));
             }
         }
 
@@ -229,6 +249,12 @@ end scan
                 Assert.Contains("width=20.00", rawInfo);
                 Assert.DoesNotContain("center=410.00", rawInfo);
                 Assert.Equal(new long[] { -1, 0, -1, 0, -1, 0 }, MsInfos("dia.infos").Select(r => r[2]));
+
+                // a last cycle cut short after its first window
+                string dia = QeDia(40);
+                File.WriteAllText("cut.raw", dia.Substring(0, dia.LastIndexOf("scan ")));
+                Assert.Equal(0, Run("-dia", "-diaDeconv", "cut.raw"));
+                Assert.Equal(6, MsInfos("dia.infos").Count(r => r[2] == 0));
             }
         }
 
@@ -251,6 +277,14 @@ end scan
                 string[][] rows = File.ReadAllLines("f1.raw.mscsv").Select(l => l.Split('\t')).ToArray();
                 Assert.All(rows, r => Assert.Equal(rows[0].Length, r.Length));
                 Assert.Equal(new[] { "-45", "-45", "-60" }, rows.Skip(1).Select(r => r[1]));
+
+                Assert.Equal(0, Run("-pf", "f1.raw"));
+                Assert.Equal(1, BitConverter.ToInt32(File.ReadAllBytes("f1.pf1"), 0));
+                Assert.Equal(2, BitConverter.ToInt32(File.ReadAllBytes("f1_HCDAST.pf2"), 0));
+
+                File.WriteAllText("f3.raw", faims.Substring(0, third) + faims.Substring(third).Replace(" cv=-45", ""));
+                Assert.Equal(0, Run("-pfb", "f3.raw"));
+                Assert.Equal(3, File.ReadAllLines("f3.pfc").Length);
             }
         }
 
@@ -281,6 +315,9 @@ end scan
                 Assert.Equal(0, Run("-useOldRawinfo", "-ms1", "a.raw"));
                 Assert.Contains("H\tInstrument\tOld", File.ReadAllLines("a.ms1"));
                 Assert.Contains("instrumentName=Old", File.ReadAllText("a.rawInfo"));
+                File.WriteAllText("a.rawInfo", "instrumentName=Old\nisDIA=False\nExperiment0 START\nwinIDs=\nExperiment0 END\n");
+                Assert.Equal(0, Run("-useOldRawinfo", "-ms1", "a.raw"));
+                Assert.Contains("\twinIDs=", File.ReadAllLines("a.rawInfo"));
                 Assert.Equal(0, Run("-ms1", "a.raw"));
                 Assert.Contains("instrumentName=Thermo_Orbitrap Fusion Lumos", File.ReadAllText("a.rawInfo"));
             }

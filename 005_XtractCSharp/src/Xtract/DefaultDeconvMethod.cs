@@ -120,7 +120,7 @@ namespace Xtract {
 				return new List<MS>();
 			}
 			List<TandemMS> newMSResult = new List<TandemMS>();
-			var currCycleRT = mSStore4DIA.GetMS2ByWindowID(cycle, 1).retentionTime;
+			var currCycleRT = mSStore4DIA.GetMS2ByWindowID(cycle, 1)?.retentionTime;
 			var lastCycleRT = mSStore4DIA.GetMS2ByWindowID(cycle, 0).retentionTime;
 			for (int i = 0; i < newExpInfo.isolationWindowInfos.Count; ++i) {
 				TandemMS parent;

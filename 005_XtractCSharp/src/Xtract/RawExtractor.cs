@@ -144,7 +144,7 @@ namespace Xtract
                                     {
                                         var isowin = new IsolationWindowInfo();
                                         isowin.center = Convert.ToDouble(subs[3]);
-                                        isowin.defaultCharge = Convert.ToInt32(subs[4]);
+                                        isowin.defaultCharge = subs[4].Trim().Length == 0 ? 0 : Convert.ToInt32(subs[4]);
                                         isowin.width = Convert.ToDouble(subs[7]);
                                         isowin.overlap = 0;
                                         expinfo.isolationWindowInfos.Add(isowin);
@@ -212,7 +212,7 @@ namespace Xtract
                     {
                         if (isowin != -1)
                         {
-                            throw new Exception("Sorry But We only support General DIA settings for Thermo QE, that is only because the software author do not yet see multi-configured data. If you want to use multi-configured data, please contact dia-support@mailhost.example");
+                            throw new BasicException("Sorry But We only support General DIA settings for Thermo QE, that is only because the software author do not yet see multi-configured data. If you want to use multi-configured data, please contact dia-support@mailhost.example");
                         }
                         string isostr = line.Substring("Isolation window".Length).Trim();
                         if (isostr.EndsWith("m/z"))
@@ -298,7 +298,7 @@ namespace Xtract
 
                     }
                 }
-                catch (Exception)
+                catch (Exception e) when (!(e is BasicException))
                 {
                     Utils.MyWarning("Unable to Parse Instrument Infomation From " + line.Trim());
                 }
@@ -311,10 +311,10 @@ namespace Xtract
         /// </summary>
         private void ParseInstrumentData()
         {
-            if (pars.useOldRawinfoFlag && File.Exists(rawFilePath + ".rawinfo"))
+            if (pars.useOldRawinfoFlag && File.Exists(rawFilePath + ".rawInfo"))
             {
                 Utils.MyInfo("Try to use old rawinfo.");
-                this.rawinfo = RawInfo.LoadFromFile(rawFilePath + ".rawinfo");
+                this.rawinfo = RawInfo.LoadFromFile(rawFilePath + ".rawInfo");
             }
             else
             {
@@ -533,7 +533,10 @@ namespace Xtract
 
             this.rawFile = RawFileReaderAdapter.FileFactory(rawFilePath);
             if (!this.rawFile.IsOpen || this.rawFile.IsError || this.rawFile.InAcquisition)
+            {
+                this.rawFile.Dispose();
                 throw new InvalidRawFileException(rawFilePath);
+            }
 
             this.rawFile.SelectInstrument(Device.MS, 1);
             ParseInstrumentData();
@@ -732,7 +735,11 @@ namespace Xtract
                     TandemMS ms2 = ms as TandemMS;
                     if (pars.deisotopeFlag) ms2 = MSUtils.DeIsotope(ms2);
                     var _expID = rawinfo.FindExpId(ms2);
-                    if (_expID == -1) throw new Exception(String.Format("Cannot find Exp Info for Scan {0}", ms2.scanNo));
+                    if (_expID == -1)
+                    {
+                        Drop();
+                        throw new Exception(String.Format("Cannot find Exp Info for Scan {0}", ms2.scanNo));
+                    }
                     ms2.windowID = rawinfo.FindWindowId(ms2, _expID);
                     ms2.cycle = ms2.windowID == 0 ? currentCycle + 1 : currentCycle;
                     ms2.expID = _expID;
@@ -741,19 +748,6 @@ namespace Xtract
                     {
                         msStore.PopEntireCycle(currentCycle - 4 - 1);
                     }
-
-                    if (bufferedMS1s.Count > 0)
-                    {
-                        foreach (var bufferedMS1 in bufferedMS1s)
-                        {
-                            bufferedMS1.cycle = ms2.cycle;
-                            bufferedMS1.expID = ms2.expID;
-                            msStore.AddMS1(bufferedMS1);
-                        }
-                        bufferedMS1s.Clear();
-                    }
-
-                    msStore.AddMS2(ms2);
 
                     if (_expID != expID)
                     {
@@ -789,10 +783,25 @@ namespace Xtract
                     {
                         this.HandleEntireCycle(ref msStore, ref deconvMethod, needDeconv, currentCycle - 2); //Pop the cycle-2
                     }
+
+                    // Added after a change of experiment, so the new store holds them.
+                    if (bufferedMS1s.Count > 0)
+                    {
+                        foreach (var bufferedMS1 in bufferedMS1s)
+                        {
+                            bufferedMS1.cycle = ms2.cycle;
+                            bufferedMS1.expID = ms2.expID;
+                            msStore.AddMS1(bufferedMS1);
+                        }
+                        bufferedMS1s.Clear();
+                    }
+
+                    msStore.AddMS2(ms2);
                     currentCycle = ms2.cycle;
                 }
                 else
                 {
+                    Drop();
                     throw new Exception("We can only process MS1 & MS2 in DIA mode currently.");
                 }
 

@@ -168,9 +168,8 @@ namespace XtractCSharp
                 return new List<MS>();
             }
             List<TandemMS> deconvList = new List<TandemMS>();
-            // Both reads throw if series 0 or series 1 is missing, so a partial cycle fails here
-            // before any work is done.
-            _ = mSStore4DIA.GetMS2BySeriesID(cycle, 1).retentionTime;
+            // A cycle cut short before series 1 is deconvolved from the scans it has.
+            _ = mSStore4DIA.GetMS2BySeriesID(cycle, 1)?.retentionTime;
             _ = mSStore4DIA.GetMS2BySeriesID(cycle, 0).retentionTime;
             for (int newID = 0; newID < newExpInfo.windowSeries.Count; newID++)
             {

@@ -261,9 +261,9 @@ namespace XtractCSharp
         //de-isotope
         public static TandemMS DeIsotope(TandemMS spec)
         {
-            // Clones the input, then appends the singly charged peaks found below after its
-            // existing peaks.
-            TandemMS newSpec = spec.Clone();
+            // Starts from the input's metadata with no peaks; only the singly charged peaks found
+            // below are added.
+            TandemMS newSpec = spec.NewOneSimilar();
             bool[] deisotoped = new Boolean[spec.PeakNum];
             List<Tuple<double, float>> charges = new List<Tuple<double, float>>();
             for (int i = 0; i < spec.PeakNum; i++)
@@ -274,12 +274,12 @@ namespace XtractCSharp
                     // Tolerance is twice the MS2 setting and is taken at the first peak's m/z for
                     // the whole chain.
                     double err = MSUtils.CalcAbsoluteErr(mz1, Params.is_ms2tol_ppm, Params.ms2tol * 2);
-                    double intensity1 = spec.intensities[i];
 
                     // Higher charges are tried first, so a chain that fits charge 3 is never
                     // reported as charge 1.
                     for (short charge = 3; charge > 0; charge--)
                     {
+                        double intensity1 = spec.intensities[i];
                         short num = 1;
                         var mz2 = GetIsotopeMZ(mz1, num, charge);
                         var nearInds = new List<int>();

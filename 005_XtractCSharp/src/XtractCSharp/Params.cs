@@ -542,7 +542,7 @@ namespace XtractCSharp
                     delegate (string v)
                     {
                         v = v.Trim();
-                        if (v[0] == '-')
+                        if (v.StartsWith("-"))
                         {
                             throw new OptionException("Unknown Arguments: " + v, v);
                         }

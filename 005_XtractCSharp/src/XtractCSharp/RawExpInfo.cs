@@ -120,9 +120,9 @@ namespace XtractCSharp
                 }
                 else if (line.StartsWith("winIDs="))
                 {
-                    // An empty "winIDs=" line yields one empty string, which Convert.ToInt32
-                    // rejects with a FormatException.
-                    string[] ids = line.Substring("winIDs=".Length).Split(',');
+                    // An empty "winIDs=" line, written for an experiment with no windows, gives
+                    // no ids.
+                    string[] ids = line.Substring("winIDs=".Length).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     // Clearing first makes a repeated winIDs line replace the list rather than
                     // extend it.
                     info.winIDs.Clear();

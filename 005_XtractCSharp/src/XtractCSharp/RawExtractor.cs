@@ -149,7 +149,7 @@ namespace XtractCSharp
                                     {
                                         IsolationWindowInfo winfo = new IsolationWindowInfo();
                                         winfo.center = Convert.ToDouble(items[3]);
-                                        winfo.defaultCharge = Convert.ToInt32(items[4]);
+                                        winfo.defaultCharge = items[4].Trim().Length == 0 ? 0 : Convert.ToInt32(items[4]);
                                         winfo.width = Convert.ToDouble(items[7]);
                                         rawExpInfo.windowSeries.Add(winfo);
                                     }
@@ -220,11 +220,11 @@ namespace XtractCSharp
                     }
                     else if (line.StartsWith("Isolation window"))
                     {
-                        // A second isolation window line is rejected; the catch below turns it
-                        // into a warning and the first window is kept.
+                        // A second isolation window line is rejected, and the catch below lets
+                        // the rejection through, so the extraction stops.
                         if (isolationWindow != -1)
                         {
-                            throw new Exception("Sorry But We only support General DIA settings for Thermo QE, that is only because the software author do not yet see multi-configured data. If you want to use multi-configured data, please contact support@mslab.example");
+                            throw new BasicException("Sorry But We only support General DIA settings for Thermo QE, that is only because the software author do not yet see multi-configured data. If you want to use multi-configured data, please contact support@mslab.example");
                         }
                         // Isolation window  : 8.0 m/z
                         string isolationWindowS = line.Substring("Isolation window".Length).Trim();
@@ -327,6 +327,13 @@ namespace XtractCSharp
                                 rtSeriesStarts.Add(rtSeriesStartMs);
                                 rtSeriesEnds.Add(rtSeriesEndMs);
                             }
+                            else
+                            {
+                                // A row without times spans the whole run, which keeps both lists
+                                // indexed by window.
+                                rtSeriesStarts.Add(runtimeStartMin);
+                                rtSeriesEnds.Add(runtimeEndMin);
+                            }
                             this.rawinfo.isolationWindowInfos.Add(info);
                             line = lines[++lineInd];
                         }
@@ -388,7 +395,7 @@ namespace XtractCSharp
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e) when (!(e is BasicException))
                 {
                     Utils.MyWarning("Unable to Parse Instrument Infomation From " + line.Trim());
                 }
@@ -743,6 +750,7 @@ namespace XtractCSharp
             // parsing.
             if (!rawFile.IsOpen || rawFile.IsError || rawFile.InAcquisition)
             {
+                rawFile.Dispose();
                 throw new InvalidRawFileException(rawFilePath);
             }
             // All later reads refer to the first MS device; this must run before any scan or
@@ -799,8 +807,9 @@ namespace XtractCSharp
                 {
                     Utils.MyError(this.rawFilePath + " can't load, " + e.Message);
                     // A filter read failure stops extraction without Finish, so no rawinfo file is
-                    // written and writers are left open.
-                    return;
+                    // written; the raw file is closed and the failure goes to the caller.
+                    Drop();
+                    throw;
                 }
             }
 
@@ -847,6 +856,10 @@ namespace XtractCSharp
                 {
                     writerPFB.WriteSpectrumBINHeader();
                 }
+                if (pars.pfFlag)
+                {
+                    writerPF.WriteSpectrumBINHeader();
+                }
                 foreach (var vol_i in dict_voltage)
                 {
                     Utils.MyInfo($"Exporting spectrum at voltage {vol_i.Key}.");
@@ -854,8 +867,8 @@ namespace XtractCSharp
                     {
                         // Scans are written once per compensation voltage, in the order voltages
                         // first appear, so the output is grouped by voltage rather than by scan
-                        // order.
-                        if (scan_voltage_dict[scan] != vol_i.Value)
+                        // order. A scan without a readable voltage belongs to no pass.
+                        if (!scan_voltage_dict.TryGetValue(scan, out int scan_vol) || scan_vol != vol_i.Value)
                         {
                             continue;
                         }
@@ -881,10 +894,12 @@ namespace XtractCSharp
                             if (spec.spectrumType == SpectrumType.MS1)
                             {
                                 lastMS1No2DecidePrecursorScan = spec.scanNo;
+                                ms1Count++;
                             }
 
                             if (spec.spectrumType == SpectrumType.MS2 || spec.spectrumType == SpectrumType.MS3)
                             {
+                                ms2Count++;
                                 TandemMS tms = spec as TandemMS;
                                 // A master scan of 0 or 1 from the trailer is treated as unknown,
                                 // and the last MS1 seen is used instead.
@@ -892,6 +907,10 @@ namespace XtractCSharp
                                 {
                                     tms.precursorScan = lastMS1No2DecidePrecursorScan;
                                 }
+                            }
+                            if (pars.pfFlag)
+                            {
+                                writerPF.Write(spec);
                             }
                             if (pars.pfbFlag)
                             {
@@ -901,7 +920,7 @@ namespace XtractCSharp
                             {
                                 writer4MSB.Write(spec);
                             }
-                            else
+                            else if (writer != null)
                             {
                                 writer.Write(spec);
                             }
@@ -927,6 +946,7 @@ namespace XtractCSharp
                     }
                 }
                 if (pars.pfbFlag) { writerPFB.WriteSpectrumBINFooter(last); }
+                if (pars.pfFlag) { writerPF.WriteSpectrumBINFooter(ms1Count, ms2Count); }
             }
             else if (pars.diaFlag)
             {
@@ -1259,7 +1279,11 @@ namespace XtractCSharp
                     // tolerance (ppm or absolute per Params.is_ms2tol_ppm); a scan that fits no
                     // experiment aborts the whole extraction rather than being skipped.
                     int expID = rawinfo.FindExpId(tms, Params.is_ms2tol_ppm, Params.ms2tol);
-                    if (expID == -1) throw new Exception(string.Format("Cannot find Exp Info for Scan {0}", tms.scanNo));
+                    if (expID == -1)
+                    {
+                        Drop();
+                        throw new Exception(string.Format("Cannot find Exp Info for Scan {0}", tms.scanNo));
+                    }
                     int seriesID = rawinfo.expInfos[expID].FindSeriesID(tms, Params.is_ms2tol_ppm, Params.ms2tol);
                     tms.seriesID = seriesID;
                     // A scan in series 0 opens a new cycle, so cycle numbers rise by one each time
@@ -1353,6 +1377,7 @@ namespace XtractCSharp
                 }
                 else
                 {
+                    Drop();
                     throw new Exception("We can only process MS1 & MS2 in DIA mode currently.");
                 }
 

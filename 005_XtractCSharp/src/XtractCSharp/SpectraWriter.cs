@@ -172,13 +172,12 @@ namespace XtractCSharp
         /// <summary>
         /// Returns (directory with trailing separator, file name without last extension). Example:
         /// "C:\\d\\a.b.raw" gives ("C:\\d\\", "a.b"). Backslash takes precedence over slash. A dot
-        /// inside a directory name, with none in the file name, gives a wrong split or a negative
-        /// length.
+        /// inside a directory name is not taken as the file name's extension.
         /// </summary>
         public static Tuple<string, string> SplitPath(string fpath)
         {
             int i1 = fpath.Contains("\\") ? fpath.LastIndexOf('\\') + 1 : (fpath.Contains("/") ? fpath.LastIndexOf('/') + 1 : 0);
-            int i2 = fpath.Contains(".") ? fpath.LastIndexOf('.') : fpath.Length;
+            int i2 = fpath.LastIndexOf('.') >= i1 ? fpath.LastIndexOf('.') : fpath.Length;
             return Tuple.Create<string, string>(fpath.Substring(0, i1), fpath.Substring(i1, i2 - i1));
         }
 
@@ -333,9 +332,6 @@ namespace XtractCSharp
 
         public void WriteSpectrumMS2(TandemMS spec, StreamWriter stream)
         {
-            // Precursor m/z prefers the monoisotopic value when monoFlag is set and the value is
-            // non-zero; otherwise it uses the activation center.
-            double mh = pars.monoFlag && spec.monoIsotopicMz > 1e-10 ? spec.monoIsotopicMz : spec.activationCenter;
             if (spec.monoIsotopicMz < 1e-10)
             {
                 spec.monoIsotopicMz = spec.activationCenter;
@@ -344,6 +340,9 @@ namespace XtractCSharp
             {
                 spec.activationCenter = spec.monoIsotopicMz;
             }
+            // Precursor m/z prefers the monoisotopic value when monoFlag is set and the value is
+            // non-zero; otherwise it uses the activation center, each filled from the other above.
+            double mh = pars.monoFlag && spec.monoIsotopicMz > 1e-10 ? spec.monoIsotopicMz : spec.activationCenter;
             // One full S block per candidate charge, so a 2..3 range writes the spectrum twice.
             for (int i = spec.lowerCharge; i <= spec.upperCharge; i++)
             {

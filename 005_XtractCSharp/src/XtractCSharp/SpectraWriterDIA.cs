@@ -88,8 +88,9 @@ namespace XtractCSharp
 
         public void Close()
         {
-            // The guard makes repeated calls, including the one from the finalizer, harmless.
-            if(isOpen)
+            // The guard makes repeated calls, including the one from the finalizer, harmless, and
+            // skips a constructor that failed before the MS1 file was opened.
+            if(isOpen && diaPeaksWriter4MS1 != null)
             {
                 isOpen = false;
                 diaPeaksWriter4MS1.Close();
@@ -168,7 +169,7 @@ namespace XtractCSharp
         public static Tuple<string, string> SplitPath(string fpath)
         {
             int i1 = fpath.Contains("\\") ? fpath.LastIndexOf('\\') + 1 : (fpath.Contains("/") ? fpath.LastIndexOf('/') + 1 : 0);
-            int i2 = fpath.Contains(".") ? fpath.LastIndexOf('.') : fpath.Length;
+            int i2 = fpath.LastIndexOf('.') >= i1 ? fpath.LastIndexOf('.') : fpath.Length;
             return Tuple.Create<string, string>(fpath.Substring(0, i1), fpath.Substring(i1, i2 - i1));
         }
 

@@ -97,7 +97,7 @@ namespace XtractCSharp
 	        'ID'	INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
 	        'ExpGroupID'	INTEGER,
 	        'ReplicateID'	INTEGER,
-	        'RawName'	TEXT NOT NULL
+	        'RawName'	TEXT NOT NULL UNIQUE
         );";
 
         public static string cmdInsertRawInfosMiniText = "INSERT OR IGNORE INTO RawInfosMini (RawName, ExpGroupID, ReplicateID) VALUES (@RawName, 0, 0);";
@@ -175,8 +175,7 @@ namespace XtractCSharp
                     cmd.CommandText = cmdCreateRawInfosMiniText;
                     cmd.ExecuteNonQuery();
 
-                    // INSERT OR IGNORE with no unique constraint on RawName can add a duplicate
-                    // row on every run. The query below keeps the last matching ID it reads.
+                    // RawName is unique, so a rerun keeps the row and the ID of its first run.
                     cmd.CommandText = cmdInsertRawInfosMiniText;
                     cmd.Parameters.AddWithValue("@RawName", pureFileName);
                     cmd.ExecuteNonQuery();
@@ -270,10 +269,10 @@ namespace XtractCSharp
 
         public static Tuple<string, string> SplitPath(string fpath)
         {
-            // Backslash wins over slash when both are present. A dot inside a directory name with
-            // no dot in the file name cuts the directory instead.
+            // Backslash wins over slash when both are present. A dot inside a directory name is
+            // not taken as the file name's extension.
             int i = fpath.Contains("\\") ? fpath.LastIndexOf('\\') + 1 : fpath.Contains("/") ? fpath.LastIndexOf('/') + 1 : 0;
-            int j = fpath.Contains(".") ? fpath.LastIndexOf('.') : fpath.Length;
+            int j = fpath.LastIndexOf('.') >= i ? fpath.LastIndexOf('.') : fpath.Length;
             return Tuple.Create<string, string>(fpath.Substring(0, i), fpath.Substring(i, j - i));
         }
         public void Write(MS spec)

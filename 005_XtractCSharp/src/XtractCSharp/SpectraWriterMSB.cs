@@ -66,15 +66,22 @@ namespace XtractCSharp
         }
         ~SpectraWriterMSB()
         {
-            Close();
+            // The streams may already be finalized, so a flush that fails on them is dropped.
+            try
+            {
+                Close();
+            }
+            catch (ObjectDisposedException)
+            { }
         }
         public void Close()
         {
             if (isOpen)
             {
                 isOpen = false;
-                peaksWriter.Close();
-                mscsvWriter.Close();
+                // Either writer is null when the constructor failed to open its file.
+                peaksWriter?.Close();
+                mscsvWriter?.Close();
             }
         }
 
@@ -100,7 +107,7 @@ namespace XtractCSharp
         public static Tuple<string, string> SplitPath(string fpath)
         {
             int i = fpath.Contains("\\") ? fpath.LastIndexOf('\\') + 1 : fpath.Contains("/") ? fpath.LastIndexOf('/') + 1 : 0;
-            int j = fpath.Contains(".") ? fpath.LastIndexOf('.') : fpath.Length;
+            int j = fpath.LastIndexOf('.') >= i ? fpath.LastIndexOf('.') : fpath.Length;
             return Tuple.Create<string, string>(fpath.Substring(0, i), fpath.Substring(i, j - i));
         }
 

@@ -75,7 +75,7 @@ namespace XtractCSharp
             // -- find right position {
             int last_dot_index = rawFilePath.LastIndexOf(".");
             string s0 = last_dot_index > -1 ? rawFilePath.Substring(0, last_dot_index) : rawFilePath;
-            int last_slash_index = s0.LastIndexOf(Path.DirectorySeparatorChar);
+            int last_slash_index = s0.LastIndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
             string orig_file_pure_name = last_slash_index > -1 ? s0.Substring(last_slash_index + 1) : s0;
             // } -- find right position
 
@@ -103,10 +103,11 @@ namespace XtractCSharp
             {
                 isOpen = false;
 
-                pf1Writer.Close();
-                pf1idxLWriter.Close();
-                pf2Writer.Close();
-                pf2idxLWriter.Close();
+                // A writer is null when the constructor failed before opening its file.
+                pf1Writer?.Close();
+                pf1idxLWriter?.Close();
+                pf2Writer?.Close();
+                pf2idxLWriter?.Close();
             }
 
 
@@ -147,7 +148,7 @@ namespace XtractCSharp
             int p_s = fpath.Contains("\\") ? fpath.LastIndexOf('\\') + 1 :
                       fpath.Contains("/") ? fpath.LastIndexOf('/') + 1 : 0;
 
-            int p_e = fpath.Contains(".") ? fpath.LastIndexOf('.') : fpath.Length; // 找到最后一个.的位置，该位置及之后的字符为后缀，不计入pureFileName
+            int p_e = fpath.LastIndexOf('.') >= p_s ? fpath.LastIndexOf('.') : fpath.Length; // 找到最后一个.的位置，该位置及之后的字符为后缀，不计入pureFileName
 
             return Tuple.Create(fpath.Substring(0, p_s), fpath.Substring(p_s, p_e - p_s));
 
@@ -258,7 +259,7 @@ namespace XtractCSharp
                 writer.Write(mono_mass_num);
 
             }
-            else if (spec.msType == 2)
+            else if (spec.msType == 2 || spec.msType == 3)
             {
                 int MS2_idx = 1;
 

@@ -54,11 +54,10 @@ namespace XtractCSharp
             this.pars = _pars;
             this.rawInfo = _rawinfo;
             RawFilePath = rawFilePath;
-            // Only the platform's separator is searched for the file name here. A path using the
-            // other separator keeps its directories in raw_simple_name.
+            // Both separators end the directory part, as in SplitPath.
             int ldIndex = rawFilePath.LastIndexOf(".");
             string raw_base_path = ldIndex > -1 ? rawFilePath.Substring(0, ldIndex) : rawFilePath;
-            int lsIndex = raw_base_path.LastIndexOf(Path.DirectorySeparatorChar);
+            int lsIndex = raw_base_path.LastIndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
             var raw_simple_name = lsIndex > -1 ? raw_base_path.Substring(lsIndex + 1) : raw_base_path;
             // A separator is added because the file names below are built by plain string
             // concatenation.
@@ -72,15 +71,22 @@ namespace XtractCSharp
         }
         ~SpectraWriterPFB()
         {
-            Close();
+            // The streams may already be finalized, so a flush that fails on them is dropped.
+            try
+            {
+                Close();
+            }
+            catch (ObjectDisposedException)
+            { }
         }
         public void Close()
         {
             if (isOpen)
             {
                 isOpen = false;
-                peaksWriter.Close();
-                mscsvWriter.Close();
+                // Either writer is null when the constructor failed to open its file.
+                peaksWriter?.Close();
+                mscsvWriter?.Close();
             }
         }
 
@@ -104,7 +110,7 @@ namespace XtractCSharp
         public static Tuple<string, string> SplitPath(string fpath)
         {
             int i = fpath.Contains("\\") ? fpath.LastIndexOf('\\') + 1 : fpath.Contains("/") ? fpath.LastIndexOf('/') + 1 : 0;
-            int j = fpath.Contains(".") ? fpath.LastIndexOf('.') : fpath.Length;
+            int j = fpath.LastIndexOf('.') >= i ? fpath.LastIndexOf('.') : fpath.Length;
             return Tuple.Create<string, string>(fpath.Substring(0, i), fpath.Substring(i, j - i));
         }
 
