@@ -47,6 +47,9 @@ namespace Tests
                 Mzml.Write("ms3.mzML", run);
                 Assert.Equal(0, Xtract("-ms3", "ms3.mzML"));
                 Assert.Contains("S\t000004\t000004\t300.1", File.ReadAllLines("ms3.HCD.FTMS.ms3"));
+
+                Assert.Equal(0, Xtract("-ms1", Path.GetFullPath("run.mzML")));
+                Assert.True(File.Exists("run.ms1"));
             }
         }
     
@@ -123,6 +126,9 @@ namespace Tests
                         Assert.EndsWith("\t3\t" + start + "\t" + reader.BaseStream.Position, index[i]);
                     }
                 }
+                Assert.Equal(0, Xtract("-msb", "-o=out", "run.mzML"));
+                Assert.Equal(File.ReadAllBytes("run.mzML.msb"), File.ReadAllBytes(Path.Combine("out", "run.mzML.msb")));
+                Assert.Equal(4, File.ReadAllLines(Path.Combine("out", "run.mzML.mscsv")).Length);
             }
         }
 
@@ -153,6 +159,10 @@ namespace Tests
                 Assert.Equal(0, Xtract("-dia", "-useOldRawinfo", "dia.mzML"));
                 Assert.Equal(mscsv, File.ReadAllLines("dia.mzML.mscsv"));
                 Assert.Equal(rawInfo, File.ReadAllText("dia.mzML.rawInfo"));
+
+                Assert.Equal(0, Xtract("-dia", "-o=out", "dia.mzML"));
+                Assert.Equal(mscsv, File.ReadAllLines(Path.Combine("out", "dia.mzML.mscsv")));
+                Assert.True(File.Exists(Path.Combine("out", "dia.mzML.ms2.0.1.diapeaks")));
             }
         }
 
@@ -161,9 +171,10 @@ namespace Tests
         {
             using (new TempFolder())
             {
-                // a doubly charged cluster of three peaks, and one lone peak
+                // a doubly charged cluster of three peaks, a peak that starts a triply charged chain
+                // too short to count, and one lone peak
                 double c = 1.0033554 / 2;
-                Mzml.Write("dia.mzML", Dia(new[] { 150.0, 500.0, 500 + c, 500 + 2 * c }, new double[] { 50, 300, 200, 100 }));
+                Mzml.Write("dia.mzML", Dia(new[] { 150.0, 500.0, 500 + 2 * c / 3, 500 + c, 500 + 2 * c }, new double[] { 50, 300, 100, 200, 100 }));
                 Assert.Equal(0, Xtract("-dia", "-deisotoped", "dia.mzML"));
                 using (var reader = new BinaryReader(File.OpenRead("dia.mzML.ms2.0.0.diapeaks")))
                 {

@@ -132,7 +132,7 @@ namespace Xtract
                 int start = cnt;
                 if (cnt < 2)
                 {
-                    cnt += 3;
+                    cnt = 2;
                 }
 
                 while (!IsLocalMaximum(cnt, spec) && cnt + 3 < spec.masses.Count)

@@ -133,9 +133,9 @@ namespace Xtract
                 {
                     double souceMZ = spec.masses[i];
                     double errorValue = CalcAbsoluteErr(souceMZ, true, Params.ms2ErrPPM * 2);
-                    double sourceIntensities = spec.intensities[i];
                     for (short charge = 3; charge > 0; charge--)
                     {//具有简单的价态决策功能
+                        double sourceIntensities = spec.intensities[i];
                         short isotopeID = 1;
                         double isotopeMZ = GetIsotopeMZ(souceMZ, isotopeID, charge);
                         List<int> usedIndex = new List<int>();

@@ -32,12 +32,13 @@ namespace Xtract {
 
         public static void ListXmlPathsSingle(string path, ref Queue<string> newXmlPathQueue) {
             path = Utils.UnifiedPath(ClearInvalidCharInPath(path));
+            int queued = newXmlPathQueue.Count;
             if (Directory.Exists(path)) {
                 foreach (var f in Directory.GetFiles(path, "*.mzXML")) if (!newXmlPathQueue.Contains(f)) newXmlPathQueue.Enqueue(f);
                 foreach (var f in Directory.GetFiles(path, "*.mzML")) if (!newXmlPathQueue.Contains(f)) newXmlPathQueue.Enqueue(f);
             }
             else if (File.Exists(path) && (path.ToLower().EndsWith(".mzxml") || path.ToLower().EndsWith(".mzml"))) newXmlPathQueue.Enqueue(path);
-            if (newXmlPathQueue.Count == 0) Utils.MyWarning(string.Format(ConstantParams.XMLNOEXISTSWARNING, path));
+            if (newXmlPathQueue.Count == queued) Utils.MyWarning(string.Format(ConstantParams.XMLNOEXISTSWARNING, path));
         }
 
         public static Queue<string> ListXmlPaths(Queue<string> pathQueue) {
@@ -201,7 +202,7 @@ namespace Xtract {
                         break;
                     case "charge":
                         if (value.Length != 3 || value[1] != '-') throw new InvalidConfigurationException(InvalidConfigurationException.ETYPE.CHARGE, line);
-                        pars.lowerCharge = value[0] - '0'; pars.upperCharge = value[2] - '0';
+                        pars.lowerCharge = Math.Min(value[0], value[2]) - '0'; pars.upperCharge = Math.Max(value[0], value[2]) - '0';
                         break;
                     default: throw new InvalidConfigurationException(InvalidConfigurationException.ETYPE.KEY, line, key);
                 }

@@ -95,7 +95,7 @@ namespace Xtract
         public void Finish()
         {
             this.Close();
-            File.Create(Path.Combine(outputPath, pureFileName + ".xtract"));
+            File.Create(Path.Combine(outputPath, pureFileName + ".xtract")).Close();
             Utils.MyInfo(string.Format("Output Files Completed!"));
         }
 
@@ -149,7 +149,7 @@ namespace Xtract
         public static Tuple<string, string> SplitPath(string fpath)
         {
             int startIdx = fpath.Contains(@"\") ? fpath.LastIndexOf('\\') + 1 : fpath.Contains(@"/") ? fpath.LastIndexOf('/') + 1 : 0;
-            int endIdx = fpath.Contains(".") ? fpath.LastIndexOf('.') : fpath.Length;
+            int endIdx = fpath.LastIndexOf('.') >= startIdx ? fpath.LastIndexOf('.') : fpath.Length;
             return Tuple.Create(fpath.Substring(0, startIdx), fpath.Substring(startIdx, endIdx - startIdx));
         }
 

@@ -55,10 +55,10 @@ namespace Xtract
             this.rawInfo = _rawinfo;
             this.RawFilePath = rawFilePath;
 
-            this.diaPeaksWriter4MS1 = new BinaryWriter(File.Open(rawFilePath + ".ms1.diapeaks", FileMode.Create));
+            this.diaPeaksWriter4MS1 = new BinaryWriter(File.Open(Path.Combine(outputPath, Path.GetFileName(RawFilePath)) + ".ms1.diapeaks", FileMode.Create));
             this.diaPeaksWriters4MS2 = new List<List<BinaryWriter>>();
 
-            this.mscsvWriter = new StreamWriter(RawFilePath + ".mscsv");
+            this.mscsvWriter = new StreamWriter(Path.Combine(outputPath, Path.GetFileName(RawFilePath)) + ".mscsv");
             this.WriteMSCSVHeader(this.mscsvWriter);
         }
 
@@ -92,14 +92,14 @@ namespace Xtract
         public void Finish()
         {
             this.Close();
-            File.Create(Path.Combine(outputPath, pureFileName + ".xtract"));
+            File.Create(Path.Combine(outputPath, pureFileName + ".xtract")).Close();
             Utils.MyInfo(string.Format("Output Files Completed!"));
         }
 
         public static Tuple<string, string> SplitPath(string fpath)
         {
             int startIdx = fpath.Contains(@"\") ? fpath.LastIndexOf('\\') + 1 : fpath.Contains(@"/") ? fpath.LastIndexOf('/') + 1 : 0;
-            int endIdx = fpath.Contains(".") ? fpath.LastIndexOf('.') : fpath.Length;
+            int endIdx = fpath.LastIndexOf('.') >= startIdx ? fpath.LastIndexOf('.') : fpath.Length;
             return Tuple.Create(fpath.Substring(0, startIdx), fpath.Substring(startIdx, endIdx - startIdx));
         }
 
@@ -115,7 +115,7 @@ namespace Xtract
                 var inner = new List<BinaryWriter>();
                 for(int i = 0; i < currentRawExpInfo.isolationWindowInfos.Count; i++)
                 {
-                    inner.Add(new BinaryWriter(File.Open($"{RawFilePath}.ms2.{spec.expID}.{i}.diapeaks", FileMode.Create)));
+                    inner.Add(new BinaryWriter(File.Open($"{Path.Combine(outputPath, Path.GetFileName(RawFilePath))}.ms2.{spec.expID}.{i}.diapeaks", FileMode.Create)));
                 }
                 diaPeaksWriters4MS2.Add(inner);
             }

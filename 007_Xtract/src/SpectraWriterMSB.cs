@@ -56,8 +56,8 @@ namespace Xtract
             pars = _pars;
             rawInfo = _rawinfo;
             RawFilePath = rawFilePath;
-            peaksWriter = new BinaryWriter(File.Open(rawFilePath + ".msb", FileMode.Create));
-            mscsvWriter = new StreamWriter(RawFilePath + ".mscsv");
+            peaksWriter = new BinaryWriter(File.Open(Path.Combine(outputPath, Path.GetFileName(RawFilePath)) + ".msb", FileMode.Create));
+            mscsvWriter = new StreamWriter(Path.Combine(outputPath, Path.GetFileName(RawFilePath)) + ".mscsv");
 
             WriteMSCSVHeader(mscsvWriter);
         }
@@ -92,7 +92,7 @@ namespace Xtract
         public static Tuple<string, string> SplitPath(string fpath)  //分离得到路径与base文件名
         {
             int pos1 = fpath.Contains("\\") ? fpath.LastIndexOf('\\') + 1 : (fpath.Contains("/") ? fpath.LastIndexOf('/') + 1 :  0);
-            int pos2 = fpath.Contains(".")  ? fpath.LastIndexOf('.')      :  fpath.Length;
+            int pos2 = fpath.LastIndexOf('.') >= pos1 ? fpath.LastIndexOf('.') :  fpath.Length;
             return Tuple.Create(fpath.Substring(0, pos1), fpath.Substring(pos1, pos2 - pos1));
         }
 

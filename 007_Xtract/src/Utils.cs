@@ -72,6 +72,10 @@ namespace Xtract
             {
                 parts[0] += "\\";
             }
+            else if (parts[0].Length == 0 && parts.Length > 1)
+            {
+                parts[0] = Path.DirectorySeparatorChar.ToString();
+            }
             return Path.Combine(parts);
         }
 

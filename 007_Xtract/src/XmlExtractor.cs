@@ -118,6 +118,7 @@ namespace Xtract
             isOpen = false;
             if (xmlReader != null)
                 xmlReader.Dispose();
+            rootXmlReader.Dispose();
             if (writer != null)
                 writer.Drop();
             if (writer4DIA != null)
@@ -134,6 +135,7 @@ namespace Xtract
             isOpen = false;
             if (xmlReader != null)
                 xmlReader.Close();
+            rootXmlReader.Close();
             if (writer != null)
                 writer.Close();
             if (writer4DIA != null)
@@ -152,6 +154,7 @@ namespace Xtract
             isOpen = false;
             if (xmlReader != null)
                 xmlReader.Close();
+            rootXmlReader.Close();
             if (writer != null)
                 writer.Finish();
             if (writer4DIA != null)

@@ -48,11 +48,12 @@ namespace Xtract {
 
         string ReadLine() {
             StringBuilder s = new StringBuilder();
-            bool isOut = true; char lastCha = '\0';
+            bool isOut = true, tagEnded = false; char lastCha = '\0';
             while (ReadChar() > '\0' && (isOut || ReadChar() != '<')) {
                 char thisCha = ReadChar(); buffind++; s.Append(thisCha);
                 if (isOut && thisCha == '<') isOut = false;
-                else if (thisCha == '\'' || thisCha == '\"') {
+                else if (thisCha == '>' && lastCha == '\0') tagEnded = true; // quotes in the text after the tag are plain text
+                else if (!tagEnded && (thisCha == '\'' || thisCha == '\"')) {
                     if (thisCha == lastCha || lastCha == '\0') {
                         isOut = !isOut; lastCha ^= thisCha;
                     }
@@ -66,7 +67,8 @@ namespace Xtract {
             while (line[i] == ' ') ++i;
             if (line[i] == '>') return i;
             while (i < line.Length) {
-                if (!isOut && (line[i] == ' ' || line[i] == '>')) return i;
+                if (!isOut && (line[i] == ' ' && line[i - 1] != '=' && (i + 1 == line.Length || line[i + 1] != '=') || line[i] == '>'
+                    || line[i] == '/' && i > iStart && i + 1 < line.Length && line[i + 1] == '>')) return i;
                 if (line[i] == '\'' || line[i] == '\"') {
                     if (line[i] == lastCha || lastCha == '\0') {
                         isOut = !isOut; lastCha ^= line[i];
@@ -98,7 +100,7 @@ namespace Xtract {
                 string str = line.Substring(leftInd, rightInd - leftInd).Trim();
                 if (str.Contains('=')) { //* Some elements contains character '=' but split by ' ', check it;
                     int ind = str.IndexOf('=');
-                    string left = str.Substring(0, ind), right = str.Substring(ind + 1);
+                    string left = str.Substring(0, ind).Trim(), right = str.Substring(ind + 1).Trim();
                     element.attributes[left] = right.Substring(1, right.Length - 2);
                 }
             }

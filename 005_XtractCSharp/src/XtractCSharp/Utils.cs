@@ -64,6 +64,8 @@ namespace XtractCSharp
             string[] a = path.Split(("\\/").ToCharArray());
             if (a[0].EndsWith(":"))
                 a[0] += "\\";
+            else if (a[0].Length == 0 && a.Length > 1)
+                a[0] = System.IO.Path.DirectorySeparatorChar.ToString();
             return System.IO.Path.Combine(a);
         }
         /// <summary>
