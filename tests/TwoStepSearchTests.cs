@@ -9,6 +9,25 @@ namespace Tests
     [Collection("WorkingFolder")]
     public class TwoStepSearchTests
     {
+        static string Start(string args, string folder, string bin, out int exitCode)
+        {
+            var start = new ProcessStartInfo(Path.Combine(bin, "TwoStepSearchDSSO.exe"), args)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = folder,
+                RedirectStandardOutput = true,
+            };
+            // the programs it starts are looked up in the PATH
+            start.EnvironmentVariables["PATH"] = bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                exitCode = process.ExitCode;
+                return output;
+            }
+        }
+
         [Fact]
         public void TwoStepSearchWritesThreeParameterFilesAndMergesResults()
         {
@@ -19,18 +38,7 @@ namespace Tests
                 File.WriteAllText(task, "[flow]\nflow_type = FT_DSSO\n[database]\ndb_name = human\n[spectrum]\nspec_title = T\nspec_num = 2\n"
                     + "spec_path1 = a.mgf\nspec_path2 = b.mgf\n[score]\nFDR_estimate_strategy = EFT_PEPTIDE_LEVEL\n[output]\nresult_output_path = " + results + "\n");
                 string bin = AppDomain.CurrentDomain.BaseDirectory;
-                var start = new ProcessStartInfo(Path.Combine(bin, "TwoStepSearchDSSO.exe"), "\"" + task + "\"")
-                {
-                    UseShellExecute = false,
-                    WorkingDirectory = bin,
-                    RedirectStandardOutput = true,
-                };
-                string output;
-                using (Process process = Process.Start(start))
-                {
-                    output = process.StandardOutput.ReadToEnd();
-                    process.WaitForExit();
-                }
+                string output = Start("\"" + task + "\"", bin, bin, out int exitCode);
                 Assert.Contains("[merge2search] Merged done!", output);
                 Assert.EndsWith("[TwoStepSearchDSSO] All done!", output.Trim());
 
@@ -55,6 +63,21 @@ namespace Tests
 
                 Assert.True(File.Exists(Path.Combine(tmps, "T.File0.pfd")));
                 Assert.True(File.Exists(Path.Combine(tmps, "T.File1.pfd")));
+
+                // a bare file name keeps the run in its folder
+                Directory.Delete(tmps, true);
+                output = Start("task.plink", dir.Path, bin, out exitCode);
+                Assert.EndsWith("[TwoStepSearchDSSO] All done!", output.Trim());
+                Assert.True(File.Exists(Path.Combine(tmps, "T.File0.pfd")));
+
+                // a searcher that cannot be started stops the run
+                string bare = Path.Combine(dir.Path, "bare");
+                Directory.CreateDirectory(bare);
+                File.Copy(Path.Combine(bin, "TwoStepSearchDSSO.exe"), Path.Combine(bare, "TwoStepSearchDSSO.exe"));
+                output = Start("\"" + task + "\"", bare, bare, out exitCode);
+                Assert.Contains("[TwoStepSearchDSSO] Cannot start searcher.exe", output);
+                Assert.DoesNotContain("All done!", output);
+                Assert.Equal(1, exitCode);
             }
         }
     }

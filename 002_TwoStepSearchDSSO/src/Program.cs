@@ -119,8 +119,8 @@ namespace TwoStepSearchDSSO
             startInfo.FileName = app_name;
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             startInfo.Arguments = args;
-            // Launch failures, such as a missing executable, are swallowed, so the following steps
-            // still run and later ones may find no input.
+            // A launch failure, such as a missing executable, stops the run, since the following
+            // steps read what this one writes.
             try
             {
                 // Start the process with the info we specified.
@@ -132,8 +132,10 @@ namespace TwoStepSearchDSSO
                     exeProcess.WaitForExit();
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Console.WriteLine("[TwoStepSearchDSSO] Cannot start " + app_name + ": " + e.Message);
+                Environment.Exit(1);
             }
         }
         static void Main(string[] args)
@@ -142,9 +144,8 @@ namespace TwoStepSearchDSSO
             if (args.Length == 1)
             {
                 string param_path = args[0];
-                // A bare file name yields an empty directory, so every derived path begins with a
-                // separator and resolves from the (drive) root.
-                string output_folder = Path.GetDirectoryName(param_path);
+                // The full path gives a bare file name its folder, so derived paths stay beside it.
+                string output_folder = Path.GetDirectoryName(Path.GetFullPath(param_path));
                 string temp_folder = output_folder + Path.DirectorySeparatorChar + "tmps";
                 string first_search_folder = temp_folder + Path.DirectorySeparatorChar + "first_search";
                 string second_search_folder = temp_folder + Path.DirectorySeparatorChar + "second_search";
