@@ -514,13 +514,9 @@ namespace pLink.Identification
             return source == null ? null : new ObservableCollection<string>(source);
         }
 
-        /// <summary>
-        /// The cast to object forces a reference null check and bypasses any == operator that
-        /// Tolerance may define.
-        /// </summary>
         private static Tolerance CopyTol(Tolerance source)
         {
-            if ((object)source == null)
+            if (source == null)
                 return null;
             return new Tolerance(source.Tol_value_, source.Is_ppm_);
         }
