@@ -24,12 +24,11 @@ namespace pBuild_WelcomePage
         public MainWindow()
         {
             InitializeComponent();
-            int year = DateTime.Now.Year;
-            yearTbx.Text = year.ToString() ?? "";
+            yearTbx.Text = DateTime.Now.Year.ToString();
 
             // Without an argument pFind is used; an unrecognised name matches no branch, leaving
             // the icon empty and the animation's From and To unset.
-            string curArg = App.Current.Properties["ArbitraryArgName"] as string ?? null;
+            string curArg = App.Current.Properties["ArbitraryArgName"] as string;
             if (App.Current.Properties["ArbitraryArgName"] == null)
             {
                 curArg = "pFind";
