@@ -75,7 +75,7 @@ namespace XtractCSharp
         /// <summary>
         /// Accepts 1..9 inclusive and throws with the option name otherwise.
         /// </summary>
-        public static void CheckIn129(int i, string name)
+        public static void CheckIn1To9(int i, string name)
         {
             if (i > 9 || i < 1)
             {
@@ -86,7 +86,7 @@ namespace XtractCSharp
         /// <summary>
         /// Accepts 0..9 inclusive.
         /// </summary>
-        public static void CheckIn029(int i, string name)
+        public static void CheckIn0To9(int i, string name)
         {
             if (i > 9 || i < 0)
             {
@@ -203,10 +203,10 @@ namespace XtractCSharp
                     pars.exts.Add(ExtensionType.MZML);
                 }
             }
-            CheckIn129(pars.intensity, "Intensity");
-            CheckIn129(pars.mz, "MZ");
-            CheckIn129(pars.lowerCharge, "LowerCharge");
-            CheckIn129(pars.upperCharge, "UpperCharge");
+            CheckIn1To9(pars.intensity, "Intensity");
+            CheckIn1To9(pars.mz, "MZ");
+            CheckIn1To9(pars.lowerCharge, "LowerCharge");
+            CheckIn1To9(pars.upperCharge, "UpperCharge");
             // Builds the per-peak format. With mz=5 and intensity=1 it becomes "{0:F5}
             // {1:F1}\r\n". The doubled braces survive as literal braces.
             pars.peakFormat = string.Format("{{0:F{0}}} {{1:F{1}}}\r\n", pars.mz, pars.intensity);

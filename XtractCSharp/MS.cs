@@ -173,9 +173,9 @@ namespace XtractCSharp
         /// masses must be sorted ascending for the binary search; only positions near the insertion
         /// point are checked, and the bound is strict.
         /// </summary>
-        public static bool IsMZIn(MS spec, double mz, bool isPPMMode, double errorg)
+        public static bool IsMZIn(MS spec, double mz, bool isPPMMode, double errThreshold)
         {
-            double errorAbs = CalcAbsoluteErr(mz, isPPMMode, errorg);
+            double errorAbs = CalcAbsoluteErr(mz, isPPMMode, errThreshold);
             int index = Utils.BinarySearchIterative<double>(spec.masses, mz);
             foreach (int ind in CalcParams.NEARINDS)
             {
@@ -192,9 +192,9 @@ namespace XtractCSharp
         /// Returns the intensity of the first nearby peak inside the tolerance in NEARINDS order,
         /// or 0 when none is found.
         /// </summary>
-        public static float FindIntensityByMZ(MS spec, double mz, bool isPPMMode, double errorg)
+        public static float FindIntensityByMZ(MS spec, double mz, bool isPPMMode, double errThreshold)
         {
-            double errorAbs = CalcAbsoluteErr(mz, isPPMMode, errorg);
+            double errorAbs = CalcAbsoluteErr(mz, isPPMMode, errThreshold);
             int index = Utils.BinarySearchIterative<double>(spec.masses, mz);
             foreach (int ind in CalcParams.NEARINDS)
             {
@@ -228,9 +228,9 @@ namespace XtractCSharp
         /// <summary>
         /// Example: neutral mass 1000 at charge 2 gives (1000 + 2 × proton) / 2, about 501.007.
         /// </summary>
-        public static double CalcMZ(double neuralMass, int charge)
+        public static double CalcMZ(double neutralMass, int charge)
         {
-            return (neuralMass + charge * CalcParams.ATOM_MASS_PROTON) / charge;
+            return (neutralMass + charge * CalcParams.ATOM_MASS_PROTON) / charge;
         }
 
         /// <summary>
