@@ -106,7 +106,7 @@ namespace merge2search {
 			// Both peptides in the record are remapped, and the second one's position depends on
 			// how many ids the first one had.
 			Replace1Pep(ref items, nxt_pep_id, ref db_index);//意思是将如上的这两个pep的seqid替换掉，考虑到了overlap，pep的顺序
-			fields[1] = string.Join(" ", items.ToArray());
+			fields[1] = string.Join(" ", items);
 			return string.Join("\t", fields);
 		}
 		//分情况讨论，将两个结果进行合并，但是peptide的index号使用第一个search里面的结果（仅就merge过的结果进行匹配，0 ZB）
