@@ -82,9 +82,9 @@ namespace Xtract
             return ratioSum / nominatorSum;
         }
 
-        public static double CalcMZ(double neuralMass, int charge)
+        public static double CalcMZ(double neutralMass, int charge)
         {
-            return (neuralMass + charge * CalcParams.ATOM_MASS_PROTON) / charge;
+            return (neutralMass + charge * CalcParams.ATOM_MASS_PROTON) / charge;
         }
 
         public static double CalcAbsoluteErr(double center, bool isppm, double errThreshold)
@@ -131,13 +131,13 @@ namespace Xtract
             {
                 if (!haveUsed[i])
                 {
-                    double souceMZ = spec.masses[i];
-                    double errorValue = CalcAbsoluteErr(souceMZ, true, Params.ms2ErrPPM * 2);
+                    double sourceMZ = spec.masses[i];
+                    double errorValue = CalcAbsoluteErr(sourceMZ, true, Params.ms2ErrPPM * 2);
                     for (short charge = 3; charge > 0; charge--)
                     {//具有简单的价态决策功能
                         double sourceIntensities = spec.intensities[i];
                         short isotopeID = 1;
-                        double isotopeMZ = GetIsotopeMZ(souceMZ, isotopeID, charge);
+                        double isotopeMZ = GetIsotopeMZ(sourceMZ, isotopeID, charge);
                         List<int> usedIndex = new List<int>();
                         for (int j = i + 1; j < spec.PeakNum && isotopeID < 7; j++)
                         {
@@ -149,7 +149,7 @@ namespace Xtract
                             {
                                 usedIndex.Add(j);
                                 isotopeID++;
-                                isotopeMZ = GetIsotopeMZ(souceMZ, isotopeID, charge);
+                                isotopeMZ = GetIsotopeMZ(sourceMZ, isotopeID, charge);
                                 sourceIntensities = spec.intensities[j];
                             }
                             else
@@ -163,7 +163,7 @@ namespace Xtract
                             {
                                 haveUsed[id] = true;
                             }
-                            mzIntensities.Add(new ValueTuple<double, double>(GetSingleChargeMH(souceMZ, charge), spec.intensities[i]));
+                            mzIntensities.Add(new ValueTuple<double, double>(GetSingleChargeMH(sourceMZ, charge), spec.intensities[i]));
                             break;  // skip charge searching
                         }
                     }

@@ -26,7 +26,7 @@ namespace Xtract {
             return path.Trim('\"').Trim('\'').Trim(); //Remove quotes in path
         }
 
-        public static void CheckIn029(int i, string name) {
+        public static void CheckIn0To9(int i, string name) {
             if (i > 9 || i < 1) throw new ArgumentOutOfRangeException(name);
         }
 
@@ -62,10 +62,10 @@ namespace Xtract {
 
         public static void CheckParams(ref Params pars) {
             if (pars.exts.Count == 0) pars.exts.Add(ExtensionType.MGF);
-            CheckIn029(pars.intensity, "Intensity");
-            CheckIn029(pars.mz, "MZ");
-            CheckIn029(pars.lowerCharge, "LowerCharge");
-            CheckIn029(pars.upperCharge, "UpperCharge");
+            CheckIn0To9(pars.intensity, "Intensity");
+            CheckIn0To9(pars.mz, "MZ");
+            CheckIn0To9(pars.lowerCharge, "LowerCharge");
+            CheckIn0To9(pars.upperCharge, "UpperCharge");
             pars.peakFormat = string.Format("{{0:F{0}}} {{1:F{1}}}\r\n", pars.mz, pars.intensity);
         }
 

@@ -26,7 +26,7 @@ namespace Xtract
         {
             if (xmlReader.Name == "instrumentConfiguration")
             {
-                int baseCooth = xmlReader.Depth;
+                int baseDepth = xmlReader.Depth;
                 XmlReader instRef = xmlReader.ReadSubtree();
                 while (instRef.Read())
                 {
@@ -34,18 +34,18 @@ namespace Xtract
                         continue;
                     if (instRef.Name == "referenceableParamGroupRef")
                     {
-                        XmlReader curPointGroup = XmlReader.Create(new StringReader(k2subTree[instRef.GetAttribute("ref")]));
-                        while (curPointGroup.Read())
+                        XmlReader curParamGroup = XmlReader.Create(new StringReader(paramGroupXmls[instRef.GetAttribute("ref")]));
+                        while (curParamGroup.Read())
                         {
-                            if (curPointGroup.NodeType == XmlNodeType.Element && curPointGroup.Name == "cvParam" && curPointGroup.GetAttribute("value") == "")
+                            if (curParamGroup.NodeType == XmlNodeType.Element && curParamGroup.Name == "cvParam" && curParamGroup.GetAttribute("value") == "")
                             {
-                                rawinfo.instrumentName = vendorName + "_" + curPointGroup.GetAttribute("name");
+                                rawinfo.instrumentName = vendorName + "_" + curParamGroup.GetAttribute("name");
                             }
                         }
                     }
                     else if (instRef.Name == "cvParam")
                     {
-                        if (instRef.Depth == baseCooth + 1 && instRef.GetAttribute("value") == "")
+                        if (instRef.Depth == baseDepth + 1 && instRef.GetAttribute("value") == "")
                         {
                             //deal with <cvParam cvRef="MS" accession="MS:1000532" name="Q Exactive Hybrid Quadrupole-Orbitrap" value=""/> & MaXis
                             rawinfo.instrumentName = instRef.GetAttribute("name");
@@ -308,7 +308,7 @@ namespace Xtract
             else if (xmlReader.Name == "isolationWindow")
             {
                 XmlReader isoReader = xmlReader.ReadSubtree();
-                double upperOffet = -1;
+                double upperOffset = -1;
                 double lowerOffset = -1;
                 while (isoReader.Read())
                 {
@@ -324,7 +324,7 @@ namespace Xtract
                         }
                         else if (xmlReader.GetAttribute("name") == "isolation window upper offset")
                         {
-                            upperOffet = Convert.ToDouble(xmlReader.GetAttribute("value"));
+                            upperOffset = Convert.ToDouble(xmlReader.GetAttribute("value"));
                         }
                     }
                 }
@@ -347,8 +347,8 @@ namespace Xtract
                     if (curCycle == spec.cycle)    //cycle not refresh
                     {
                         IsolationWindowInfo curWindowInfo = new IsolationWindowInfo();
-                        curWindowInfo.width = (upperOffet + lowerOffset) / 2;
-                        curWindowInfo.center = spec.activationCenter + (upperOffet - lowerOffset) / 2;
+                        curWindowInfo.width = (upperOffset + lowerOffset) / 2;
+                        curWindowInfo.center = spec.activationCenter + (upperOffset - lowerOffset) / 2;
                         spec.windowID = rawinfo.expInfos[spec.expID].isolationWindowInfos.Count;
                         scanNoWithinACycle2WinID[experiment] = spec.windowID;
                         rawinfo.expInfos[spec.expID].isolationWindowInfos.Add(curWindowInfo);

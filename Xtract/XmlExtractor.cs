@@ -85,7 +85,7 @@ namespace Xtract
         #endregion
 
         #region 
-        protected Dictionary<string, string> k2subTree = new Dictionary<string, string>();
+        protected Dictionary<string, string> paramGroupXmls = new Dictionary<string, string>();
         #endregion
 
         #endregion
@@ -227,7 +227,7 @@ namespace Xtract
                     if (rootXmlReader.Name == "referenceableParamGroup")
                     {
                         String id = rootXmlReader.GetAttribute("id");
-                        k2subTree[id] = rootXmlReader.ReadOuterXml();
+                        paramGroupXmls[id] = rootXmlReader.ReadOuterXml();
                         atNextNode = true;
                     }
                     //もし、当該エレメントがスキャンならば
