@@ -825,8 +825,8 @@ namespace XtractCSharp
                             {
                                 throw new InvalidConfigurationException(InvalidConfigurationException.ETYPE.CHARGE, lineNo);
                             }
-                            pars.lowerCharge = (int)(value[0] - '0');
-                            pars.upperCharge = (int)(value[2] - '0');
+                            pars.lowerCharge = value[0] - '0';
+                            pars.upperCharge = value[2] - '0';
                             break;
                         default:
                             throw new InvalidConfigurationException(InvalidConfigurationException.ETYPE.KEY, lineNo, key);

@@ -245,7 +245,7 @@ namespace XtractCSharp
             // 谱图质量和强度
             for (int i = 0; i < spec.PeakNum; i++)
             {
-                writer.Write((double)spec.masses[i]);
+                writer.Write(spec.masses[i]);
                 writer.Write((double)spec.intensities[i]);
             }
 

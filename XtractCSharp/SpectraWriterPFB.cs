@@ -312,7 +312,7 @@ namespace XtractCSharp
             StringBuilder asb = new StringBuilder(5000);
             asb.Append(spec.scanNo).Append('\t');
             asb.Append(spec.msType).Append('\t');
-            asb.Append((float)spec.retentionTime).Append('\t');
+            asb.Append(spec.retentionTime).Append('\t');
             asb.Append(spec.instrumentType.ToString());
             // Precursor fields are written only for msType 2, so MS3 records carry only the four
             // common fields.
@@ -322,15 +322,15 @@ namespace XtractCSharp
                 // This converts m/z to a mass carrying one proton, using a proton mass of
                 // 1.0072764. For m/z 500 at charge 2, 500*2 - 1*1.0072764 = 998.9927. A charge of
                 // zero gives a mass of +1.0072764, and a negative charge gives a negative mass.
-                var prec_mz = (float)((spec as TandemMS).monoIsotopicMz * (spec as TandemMS).lowerCharge) - ((spec as TandemMS).lowerCharge - 1) * (float)1.0072764f;
-                asb.Append((float)(prec_mz)).Append('\t');
-                asb.Append((float)(spec as TandemMS).ionInjectionTime).Append('\t');
+                var prec_mz = (float)((spec as TandemMS).monoIsotopicMz * (spec as TandemMS).lowerCharge) - ((spec as TandemMS).lowerCharge - 1) * 1.0072764f;
+                asb.Append(prec_mz).Append('\t');
+                asb.Append((spec as TandemMS).ionInjectionTime).Append('\t');
                 asb.Append((float)(spec as TandemMS).activationCenter).Append('\t');
                 asb.Append((spec as TandemMS).activationType.ToString()).Append('\t');
                 asb.Append((spec as TandemMS).precursorScan).Append('\t');
-                asb.Append((double)(spec as TandemMS).activationWindow).Append('\t');
+                asb.Append((spec as TandemMS).activationWindow).Append('\t');
                 asb.Append((spec as TandemMS).nce).Append('\t');
-                asb.Append((double)(spec as TandemMS).monoIsotopicMz);
+                asb.Append((spec as TandemMS).monoIsotopicMz);
             }
             // Convert it to a string
             string content = asb.ToString();
@@ -343,7 +343,7 @@ namespace XtractCSharp
             writer.Write(bytes);
             writer.Write(spec.PeakNum);
             foreach (double mass in spec.masses)
-                writer.Write((double)mass);
+                writer.Write(mass);
             foreach (float intensity in spec.intensities)
                 writer.Write((double)intensity);
         }
