@@ -303,16 +303,16 @@ namespace XtractCSharp
 
                         for (int i = 0; i < totalEntries; i++)
                         {
-                            string trimedLine = line.Trim();
-                            while (trimedLine[0] > '9' || trimedLine[0] < '0')
+                            string trimmedLine = line.Trim();
+                            while (trimmedLine[0] > '9' || trimmedLine[0] < '0')
                             {
                                 line = lines[++lineInd];
-                                trimedLine = line.Trim();
+                                trimmedLine = line.Trim();
                             }
 
                             IsolationWindowInfo info = new IsolationWindowInfo();
 
-                            info.center = Convert.ToDouble(trimedLine.Substring(0, trimedLine.IndexOf(' ')));
+                            info.center = Convert.ToDouble(trimmedLine.Substring(0, trimmedLine.IndexOf(' ')));
                             info.defaultCharge = defaultCharge;
                             info.width = isolationWindow;
                             
