@@ -60,11 +60,11 @@ namespace pLink
 
             if (name.Any(char.IsWhiteSpace))
             {
-                string pfindtxt = "The \"Task Name\" cannot contain Any White-Space!!!" + Environment.NewLine + "(名称中不允许有空格！！！)";
-                pfindtxt += Environment.NewLine;
-                pfindtxt += Environment.NewLine + "Please rename it and add again:";
-                pfindtxt += Environment.NewLine + "\"Name\": \"" + name + "\"";
-                System.Windows.Forms.MessageBox.Show(pfindtxt, "pLink", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                string message = "The \"Task Name\" cannot contain Any White-Space!!!" + Environment.NewLine + "(名称中不允许有空格！！！)";
+                message += Environment.NewLine;
+                message += Environment.NewLine + "Please rename it and add again:";
+                message += Environment.NewLine + "\"Name\": \"" + name + "\"";
+                System.Windows.Forms.MessageBox.Show(message, "pLink", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 return;
             }
 
@@ -76,11 +76,11 @@ namespace pLink
 
             if (location.Any(char.IsWhiteSpace))
             {
-                string pfindtxt = "The \"Task Location\" cannot contain Any White-Space!!!" + Environment.NewLine + "(路径中不允许有空格！！！)";
-                pfindtxt += Environment.NewLine;
-                pfindtxt += Environment.NewLine + "Please reset it and add again:";
-                pfindtxt += Environment.NewLine + "\"Location\": \"" + location + "\"";
-                System.Windows.Forms.MessageBox.Show(pfindtxt, "pLink", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                string message = "The \"Task Location\" cannot contain Any White-Space!!!" + Environment.NewLine + "(路径中不允许有空格！！！)";
+                message += Environment.NewLine;
+                message += Environment.NewLine + "Please reset it and add again:";
+                message += Environment.NewLine + "\"Location\": \"" + location + "\"";
+                System.Windows.Forms.MessageBox.Show(message, "pLink", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 return;
             }
 
@@ -132,12 +132,12 @@ namespace pLink
                 return;
             }
 
-            string foloderPath = folderBrowserDialog.SelectedPath;
+            string folderPath = folderBrowserDialog.SelectedPath;
 
             // A separator is always appended, so Add_New_Task adds none.
-            foloderPath += Constants.SLASH_;
+            folderPath += Constants.SLASH_;
 
-            this.new_task_location.Text = foloderPath;
+            this.new_task_location.Text = folderPath;
         }
 
         private void Cancel_New_Task(object sender, RoutedEventArgs e)

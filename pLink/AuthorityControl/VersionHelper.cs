@@ -38,8 +38,8 @@ namespace pLink.AuthorityControl
             if (File.Exists(Constants.PATH_VERSION_) == true)
             {
                 string line;
-                StreamReader linesamp = new StreamReader(Constants.PATH_VERSION_);
-                while ((line = linesamp.ReadLine()) != null)
+                StreamReader reader = new StreamReader(Constants.PATH_VERSION_);
+                while ((line = reader.ReadLine()) != null)
                 {
                     // The checks run in order, so a line holding several keys only sets the first
                     // one matched.
@@ -73,7 +73,7 @@ namespace pLink.AuthorityControl
                     }
                 }
 
-                linesamp.Close();
+                reader.Close();
                 return true;
             }
 

@@ -80,7 +80,7 @@ namespace pLink.SDK
 		/// <summary> 
 		/// Message
 		/// </summary>
-		public static readonly string CUSTIOMIZE_DB_ = "Customize Database...";
+		public static readonly string CUSTOMIZE_DB_ = "Customize Database...";
         public static readonly string MSG_SS_ERROR_             = "Sorry, You can only select one SS linker!";
         public static readonly string MSG_CLEAVABLE_ERROR_             = "Sorry, You can only select one cleavable linker!";
         public static readonly string MSG_SUMO_ERROR_             = "Sorry, You can only select one sumo linker!";
