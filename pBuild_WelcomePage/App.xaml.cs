@@ -17,7 +17,7 @@ namespace pBuild_WelcomePage
         {
             if (e.Args != null && e.Args.Count() > 0)
             {
-                Properties["ArbitraryArgName"] = e.Args[0]; // 加载应用程序时参数使用。
+                Properties["ToolName"] = e.Args[0]; // 加载应用程序时参数使用。
             }
             base.OnStartup(e);
         }

@@ -28,8 +28,8 @@ namespace pBuild_WelcomePage
 
             // Without an argument pFind is used; an unrecognised name matches no branch, leaving
             // the icon empty and the animation's From and To unset.
-            string curArg = App.Current.Properties["ArbitraryArgName"] as string;
-            if (App.Current.Properties["ArbitraryArgName"] == null)
+            string curArg = App.Current.Properties["ToolName"] as string;
+            if (App.Current.Properties["ToolName"] == null)
             {
                 curArg = "pFind";
             }
