@@ -156,25 +156,22 @@ namespace XtractCSharp
             Utils.MyInfo("Do not need to use deconv method.");
             return false;
         }
-        public List<MS> DeconvEntireCycle(MSStore4DIA mSStore4DIA, int cycle)
+        public List<MS> DeconvEntireCycle(MSStore4DIA msStore4DIA, int cycle)
         {
             // Cycle 0 or below, or a cycle with no series 0 scan, yields no output.
             if (cycle <= 0)
             {
                 return new List<MS>();
             }
-            if (mSStore4DIA.GetMS2BySeriesID(cycle, 0) == null)
+            if (msStore4DIA.GetMS2BySeriesID(cycle, 0) == null)
             {
                 return new List<MS>();
             }
             List<TandemMS> deconvList = new List<TandemMS>();
-            // A cycle cut short before series 1 is deconvolved from the scans it has.
-            _ = mSStore4DIA.GetMS2BySeriesID(cycle, 1)?.retentionTime;
-            _ = mSStore4DIA.GetMS2BySeriesID(cycle, 0).retentionTime;
             for (int newID = 0; newID < newExpInfo.windowSeries.Count; newID++)
             {
                 int oldID = new2oldParentSeriesID[newID];
-                TandemMS newMS2 = mSStore4DIA.GetMS2BySeriesID(cycle, oldID);
+                TandemMS newMS2 = msStore4DIA.GetMS2BySeriesID(cycle, oldID);
                 TandemMS thisMS2;
                 if (newMS2 == null)
                 {
@@ -190,7 +187,7 @@ namespace XtractCSharp
             }
             for (int oldID = 0; oldID < oldExpInfo.windowSeries.Count; oldID++)
             {
-                TandemMS oldMS2 = mSStore4DIA.GetMS2BySeriesID(cycle, oldID);
+                TandemMS oldMS2 = msStore4DIA.GetMS2BySeriesID(cycle, oldID);
                 if (oldMS2 != null)
                 {
                     for (int j = 0; j < oldMS2.PeakNum; j++)
@@ -210,7 +207,7 @@ namespace XtractCSharp
                                     // first neighbouring scan with intensity at this m/z.
                                     for (int delta = 0; delta <= 2; delta = (delta <= 0 ? 1 - delta : -delta))
                                     {
-                                        TandemMS collateralMS2 = mSStore4DIA.GetMS2BySeriesID(cycle + delta, collateralNewID);
+                                        TandemMS collateralMS2 = msStore4DIA.GetMS2BySeriesID(cycle + delta, collateralNewID);
                                         if (collateralMS2 != null)
                                         {
                                             float collateralIntensity = MSUtils.FindIntensityByMZ(collateralMS2, oldMS2.masses[j], Params.is_ms2tol_ppm, Params.ms2tol);
@@ -274,9 +271,9 @@ namespace XtractCSharp
                 CentroidedMethods.MaxQuantCentroided(ref thisMS2);
                 res.Add(thisMS2);
             }
-            if (mSStore4DIA.GetMultiMS1ByCycle(cycle) != null)
+            if (msStore4DIA.GetMultiMS1ByCycle(cycle) != null)
             {
-                res.AddRange(mSStore4DIA.GetMultiMS1ByCycle(cycle));
+                res.AddRange(msStore4DIA.GetMultiMS1ByCycle(cycle));
             }
             res = res.OrderBy(ms => ms.retentionTime).ToList();
             while (res.Count > 0 && res[0].scanNo <= 0) res.RemoveAt(0);

@@ -112,20 +112,20 @@ namespace Xtract {
 			return false;
 		}
 
-		public List<MS> DeconvEntireCycle(MSStore4DIA mSStore4DIA, int cycle) {
+		public List<MS> DeconvEntireCycle(MSStore4DIA msStore4DIA, int cycle) {
 			if (cycle <= 0) {
 				return new List<MS>();
 			}
-			if (mSStore4DIA.GetMS2ByWindowID(cycle, 0) == null) {
+			if (msStore4DIA.GetMS2ByWindowID(cycle, 0) == null) {
 				return new List<MS>();
 			}
 			List<TandemMS> newMSResult = new List<TandemMS>();
-			var currCycleRT = mSStore4DIA.GetMS2ByWindowID(cycle, 1)?.retentionTime;
-			var lastCycleRT = mSStore4DIA.GetMS2ByWindowID(cycle, 0).retentionTime;
+			var currCycleRT = msStore4DIA.GetMS2ByWindowID(cycle, 1)?.retentionTime;
+			var lastCycleRT = msStore4DIA.GetMS2ByWindowID(cycle, 0).retentionTime;
 			for (int i = 0; i < newExpInfo.isolationWindowInfos.Count; ++i) {
 				TandemMS parent;
 				var oldParent = new2oldParentWinID[i];
-				var oldMS2 = mSStore4DIA.GetMS2ByWindowID(cycle, oldParent);
+				var oldMS2 = msStore4DIA.GetMS2ByWindowID(cycle, oldParent);
 				if (oldMS2 == null) {
 					parent = new TandemMS();
 				} else {
@@ -137,7 +137,7 @@ namespace Xtract {
 			}
 
 			for (int oldWinID = 0; oldWinID < oldExpInfo.isolationWindowInfos.Count; ++oldWinID) {
-				TandemMS oldMS2 = mSStore4DIA.GetMS2ByWindowID(cycle, oldWinID);
+				TandemMS oldMS2 = msStore4DIA.GetMS2ByWindowID(cycle, oldWinID);
 				if (oldMS2 == null) {
 					continue;
 				}
@@ -151,7 +151,7 @@ namespace Xtract {
 							if (cooccurrenceIdx != oldWinID) {
 								var cycleFillFlag = false;
 								for (int cycleError = 0; cycleError <= 2; cycleError = cycleError > 0 ? -cycleError : 1 - cycleError) {
-									var anotherMS2 = mSStore4DIA.GetMS2ByWindowID(cycle + cycleError, cooccurrenceIdx);
+									var anotherMS2 = msStore4DIA.GetMS2ByWindowID(cycle + cycleError, cooccurrenceIdx);
 									if (anotherMS2 != null) {
 										var cFind = MSUtils.FindIntensityByMZ(anotherMS2, oldMS2.masses[beginPeak], 20.0);
 										if (cFind > CalcParams.EPS) {
@@ -200,8 +200,8 @@ namespace Xtract {
 				CentroidedMethods.MaxQuantCentroided(ref tmpSpec);
 				resultSavedScans.Add(tmpSpec);
 			}
-			if (mSStore4DIA.GetMultiMS1ByCycle(cycle) != null) {
-				resultSavedScans.AddRange(mSStore4DIA.GetMultiMS1ByCycle(cycle));
+			if (msStore4DIA.GetMultiMS1ByCycle(cycle) != null) {
+				resultSavedScans.AddRange(msStore4DIA.GetMultiMS1ByCycle(cycle));
 			}
 			resultSavedScans = resultSavedScans.OrderBy(ms => ms.retentionTime).ToList();
 			while (resultSavedScans.Count > 0 && resultSavedScans[0].scanNo <= 0) {
