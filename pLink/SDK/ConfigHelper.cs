@@ -54,7 +54,7 @@ namespace pLink.SDK
             {
                 // Only IOException is caught here. Other exceptions reach the caller.
                 Console.Write(e.Message);
-                _ = MessageBox.Show(Constants.MSG_DB_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.MSG_DB_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -85,7 +85,7 @@ namespace pLink.SDK
             catch (IOException e)
             {
                 Console.Write(e.Message);
-                _ = MessageBox.Show(Constants.MSG_ENZYME_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.MSG_ENZYME_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
         
@@ -154,7 +154,7 @@ namespace pLink.SDK
             catch (IOException e)
             {
                 Console.Write(e.Message);
-                _ = MessageBox.Show(Constants.MSG_XLINK_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.MSG_XLINK_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -194,7 +194,7 @@ namespace pLink.SDK
             catch (IOException e)
             {
                 Console.Write(e.Message);
-                _ = MessageBox.Show(Constants.MSG_SUMO_FILE_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.MSG_SUMO_FILE_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -233,7 +233,7 @@ namespace pLink.SDK
             catch (IOException e)
             {
                 Console.Write(e.Message);
-                _ = MessageBox.Show(Constants.MSG_MOD_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.MSG_MOD_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -265,7 +265,7 @@ namespace pLink.SDK
             catch (IOException e)
             {
                 Console.Write(e.Message);
-                _ = MessageBox.Show(Constants.MSG_QUANT_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.MSG_QUANT_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -681,7 +681,7 @@ namespace pLink.SDK
             {
                 file_stream?.Close();
                 Console.Write(e.Message);
-                _ = MessageBox.Show(Constants.MSG_QUANT_FILE_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.MSG_QUANT_FILE_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -794,7 +794,7 @@ namespace pLink.SDK
             {
                 file_stream?.Close();
                 Console.Write(e.Message);
-                _ = MessageBox.Show(Constants.MSG_QUANT_FILE_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.MSG_QUANT_FILE_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -1166,7 +1166,7 @@ namespace pLink.SDK
             catch (IOException e)
             {
                 Console.Write(e.Message);
-                _ = MessageBox.Show(Constants.MSG_RECENT_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Constants.MSG_RECENT_ERROR_, Constants.PLINK_NAME_, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
